@@ -1,0 +1,9 @@
+namespace Headend;
+
+/// <summary>How channels are ordered.</summary>
+public enum ChannelSortMode
+{
+    Alphabetical,
+    Bouquet,
+    Custom,
+}
