@@ -153,7 +153,7 @@ public abstract class HeadendTunerBase : ITunerHost
         var found = await FindAsync(channelId, cancellationToken).ConfigureAwait(false)
             ?? throw new FileNotFoundException(channelId);
 
-        return await OpenChannelAsync(found.Value.Tuner, found.Value.Channel, currentLiveStreams, cancellationToken).ConfigureAwait(false);
+        return await OpenChannelAsync(found.Tuner, found.Channel, currentLiveStreams, cancellationToken).ConfigureAwait(false);
     }
 
     protected abstract Task<ILiveStream> OpenChannelAsync(TunerHostInfo tuner, ChannelInfo channel, IList<ILiveStream> currentLiveStreams, CancellationToken cancellationToken);

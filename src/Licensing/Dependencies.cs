@@ -235,8 +235,8 @@ public sealed class DependenciesController : ControllerBase
         string text = L.T("instalat", "installed"), none = L.T("neinstalat", "not installed");
         (bool installed, string detail) = key switch
         {
-            "ffmpeg" => (File.Exists("/usr/local/lib/headend/ffmpeg/current/bin/ffmpeg"),
-                File.Exists("/usr/local/lib/headend/ffmpeg/current/bin/ffmpeg")
+            "ffmpeg" => (System.IO.File.Exists("/usr/local/lib/headend/ffmpeg/current/bin/ffmpeg"),
+                System.IO.File.Exists("/usr/local/lib/headend/ffmpeg/current/bin/ffmpeg")
                     ? "/usr/local/lib/headend/ffmpeg/current/bin/ffmpeg" : L.T("necompilat", "not built")),
             _ => (false, string.Empty),
         };

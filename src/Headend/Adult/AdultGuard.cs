@@ -133,11 +133,11 @@ public sealed class AdultGuard : IHostedService, IDisposable
     {
         var settings = Settings;
         if (!settings.AdultProtectionEnabled)
-            return new(UnlockOutcome.NotApplicable, null, 0);
+            return new(UnlockOutcome.ProtectionDisabled, null, 0);
         if (!PinSet)
             return new(UnlockOutcome.NoPinSet, null, 0);
         if (!CanUnlock(user))
-            return new(UnlockOutcome.NotAllowed, null, 0);
+            return new(UnlockOutcome.Denied, null, 0);
 
         var userId = user.Id.ToString();
         var now = DateTimeOffset.UtcNow;

@@ -44,7 +44,7 @@ public sealed class HeadendListingsProvider : IListingsProvider
             }
 
             var programs = await host.GetProgramsAsync(
-                found.Value.Info,
+                found.Value.Tuner,
                 found.Value.Channel.TunerChannelId,
                 new DateTimeOffset(DateTime.SpecifyKind(startDateUtc, DateTimeKind.Utc)),
                 new DateTimeOffset(DateTime.SpecifyKind(endDateUtc, DateTimeKind.Utc)),

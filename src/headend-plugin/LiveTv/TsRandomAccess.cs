@@ -135,4 +135,7 @@ internal static class TsRandomAccess
 
         return false;
     }
+
+    /// <summary>The length rounded down to whole transport stream packets.</summary>
+    internal static long LastCompletePacket(long length) => length - (length % TsPacket);
 }
