@@ -17,6 +17,7 @@ public static class TestPlugin
     public static Plugin Create(Action<PluginConfiguration>? configure = null)
     {
         var plugin = Plugin.Instance ?? New();
+        Directory.CreateDirectory(plugin.DataFolderPath); // Jellyfin's plugin folder, where the DLL lies
         var configuration = new PluginConfiguration();
         configure?.Invoke(configuration);
         plugin.UpdateConfiguration(configuration);
