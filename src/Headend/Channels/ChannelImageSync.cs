@@ -75,6 +75,12 @@ public sealed class ChannelImageSync : IHostedService, IDisposable
     public async Task<int> SyncAsync()
     {
         if (!Headend.Licensing.LicenseGate.AllowsFull) return 0;
+        return await SyncAfterGateAsync().ConfigureAwait(false);
+    }
+
+    /// <summary>Ce urmeaza verificarii licentei: pictogramele si ordinea canalelor.</summary>
+    internal async Task<int> SyncAfterGateAsync()
+    {
         await _gate.WaitAsync().ConfigureAwait(false);
         try
         {

@@ -111,6 +111,12 @@ public sealed class EpgSync : IHostedService, IDisposable
             return false;
         }
 
+        return await SyncFromBoxAsync(tuner, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>What follows the licence check: fetch the bouquets' guide, merge it with the stored one, save.</summary>
+    internal async Task<bool> SyncFromBoxAsync(TunerHostInfo tuner, CancellationToken cancellationToken)
+    {
         var tunerId = tuner.Id ?? string.Empty;
         var gate = _locks.GetOrAdd(tunerId, _ => new SemaphoreSlim(1, 1));
         await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
