@@ -21,16 +21,16 @@ public sealed class LogsController : ControllerBase
 {
     private readonly IApplicationPaths _paths;
 
-    private static readonly string[] Markers = { "Headend", "Headend".Replace(" ", string.Empty), typeof(Plugin).Namespace ?? "Headend" };
+    internal static readonly string[] Markers = { "Headend", "Headend".Replace(" ", string.Empty), typeof(Plugin).Namespace ?? "Headend" };
 
     public LogsController(IApplicationPaths paths)
     {
         _paths = paths;
     }
 
-    private FileInfo? CurrentLog()
+    internal static FileInfo? CurrentLog(IApplicationPaths paths)
     {
-        DirectoryInfo d = new(_paths.LogDirectoryPath);
+        DirectoryInfo d = new(paths.LogDirectoryPath);
         if (!d.Exists)
         {
             return null;
@@ -42,7 +42,7 @@ public sealed class LogsController : ControllerBase
     }
 
     /// <summary>Citește partajat: Jellyfin încă scrie în fișier. <see cref="FileShare.ReadWrite" />.</summary>
-    private static IEnumerable<string> ReadShared(FileInfo f)
+    internal static IEnumerable<string> ReadShared(FileInfo f)
     {
         using FileStream stream = new(f.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
         using StreamReader reader = new(stream, Encoding.UTF8);
@@ -91,7 +91,7 @@ public sealed class LogsController : ControllerBase
     public object GetPluginLogTail([FromQuery] GetPluginLogTail? request)
     {
         request ??= new GetPluginLogTail();
-        FileInfo? f = CurrentLog();
+        FileInfo? f = CurrentLog(_paths);
         if (f == null)
         {
             return new PluginLogTail { File = "—", Text = Localization.L.T("Jurnalul Jellyfin nu a fost găsit.", "The Jellyfin log was not found.") };
@@ -115,7 +115,7 @@ public sealed class LogsController : ControllerBase
     public object GetPluginLogExport([FromQuery] GetPluginLogExport? request)
     {
         request ??= new GetPluginLogExport();
-        FileInfo f = CurrentLog() ?? throw new FileNotFoundException(Localization.L.T("Jurnalul Jellyfin nu a fost găsit.", "The Jellyfin log was not found."));
+        FileInfo f = CurrentLog(_paths) ?? throw new FileNotFoundException(Localization.L.T("Jurnalul Jellyfin nu a fost găsit.", "The Jellyfin log was not found."));
         string header = $"# Headend {LicenseConfig.PluginVersion} · Jellyfin log {f.Name} · exportat {DateTimeOffset.UtcNow:u} · server {LicenseGate.Client?.ServerId}\n";
         string body = request.Full
             ? string.Join('\n', ReadShared(f).Select(LicenseSecurity.Redact))
