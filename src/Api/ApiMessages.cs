@@ -198,6 +198,8 @@ public sealed class StatusResult
     public int TunersInUse { get; set; }
 
     public List<TunerStatus> Tuners { get; set; } = [];
+
+    public Headend.LiveTv.ChannelScanStatus? ChannelScan { get; set; }
 }
 
 /// <summary>An open live feed.</summary>

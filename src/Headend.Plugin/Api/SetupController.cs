@@ -229,6 +229,7 @@ public sealed class SetupController : ControllerBase
             ServerGuideDays = _config.GetConfiguration<MediaBrowser.Model.LiveTv.LiveTvOptions>("livetv").GuideDays ?? 7,
             AdultPinSet = AdultGuard.PinSet,
             UpscaleSessions = Upscaler.ActiveSessions,
+            ChannelScan = ChannelScanner.Instance?.Status,
             CustomPiconCount = CountFiles(Path.Combine(picons, "custom")),
         };
 
