@@ -387,10 +387,10 @@ export default function (view) {
 
     function channelOverrides(saved) {
         const all = new Map((saved || []).map(o => [o.Id, o]));
-        const tri = { '': null, 1: true, 0: false };
+        const choice = { '': null, 1: true, 0: false };
         view.querySelectorAll('.hChannels tr[data-id]').forEach(tr => {
             const v = f => tr.querySelector(`[data-f="${f}"]`).value.trim();
-            const o = { Id: tr.dataset.id, Name: v('Name') || null, Upscale: tri[v('Upscale')], Picon: v('Picon') || null, Hidden: tri[v('Hidden')], Adult: tri[v('Adult')], BurnSubtitles: tri[v('BurnSubtitles')], Genre: v('Genre') || null };
+            const o = { Id: tr.dataset.id, Name: v('Name') || null, Upscale: choice[v('Upscale')], Picon: v('Picon') || null, Hidden: choice[v('Hidden')], Adult: choice[v('Adult')], BurnSubtitles: choice[v('BurnSubtitles')], Genre: v('Genre') || null };
             if (Object.keys(o).some(k => k !== 'Id' && o[k] !== null)) all.set(o.Id, o);
             else all.delete(o.Id);
         });
