@@ -116,6 +116,12 @@ public sealed class IptvSync(
     public async Task RunAsync(CancellationToken cancellationToken)
     {
         if (!LicenseGate.AllowsFull) return;
+        await RefreshAsync(cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>Ce urmează după verificarea licenței: descărcarea, îmbinarea și verificarea fluxurilor.</summary>
+    internal async Task RefreshAsync(CancellationToken cancellationToken)
+    {
         if (Interlocked.Exchange(ref _running, 1) == 1) return;
         var settings = Settings;
         var previous = IptvCatalog.Data;
@@ -199,8 +205,8 @@ public sealed class IptvSync(
             // acolo se marchează ca duplicat.
             var native = LiveTvSources.GetTunerHostInfos(_liveTvManager, "headend")
                 .SelectMany(t => ChannelRules.Apply(ChannelCatalog.Get(t.Id), settings))
-                .Where(c => c.Visible || c.HdTwin != null).Select(c => c.Name);
-            IptvCatalog.MarkDuplicates(built, native, IptvOrgCatalog.Match);
+                .Where(c => c.Visible || c.HdTwin != null).Select(c => c.Name).ToList();
+            if (native.Count > 0) IptvCatalog.MarkDuplicates(built, native, IptvOrgCatalog.Match);
             var result2 = new IptvData
             {
                 Channels = built,
