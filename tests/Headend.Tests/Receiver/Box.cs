@@ -18,6 +18,7 @@ internal static class Box
 {
     public const string Password = "pw5", AlfaHd = "1:0:19:1F42:3EF:1:FFFF0000:0:0:0:";
 
+    // Alfa TV, Alfa TV HD, Beta Știri, Delta Sport HD, Kids Zone
     public static readonly string[] Ids = [.. new[] { "1_1F41_3EF", "19_1F42_3EF", "16_1F43_3EF", "19_2001_3F0", "1_2002_3F0" }.Select(s => "1_0_" + s + "_1_FFFF0000_0_0_0")];
 
     private static readonly Lazy<(Uri Web, int Stream, IAsyncDisposable)> Started = new(() => ReceiverStandIn.Start(AppContext.BaseDirectory + "sample.json", "root", Password));
@@ -33,8 +34,6 @@ internal static class Box
         TestPlugin.Create(c =>
         {
             c.IptvEnabled = c.ChannelGenresFromIptvOrg = c.EpgProgrameTvEnabled = c.EpgCinemagiaEnabled = c.EpgEpgshare01Enabled = c.EpgOpenEpgEnabled = false;
-            // A channel's genre asks iptv-org (issue 7) unless programetv is mapped by hand.
-            c.EpgChannelMappings = [.. Ids.Select(id => new EpgChannelMapping { ChannelId = id, Source = "programetv", SourceChannelId = "-" })];
             c.Boxes = [new BoxOptions { TunerId = "t5", WebPort = WebPort, StreamPort = Started.Value.Stream, Username = "root", Password = password }];
             configure?.Invoke(c);
         });

@@ -95,7 +95,7 @@ public sealed class ReceiverChannelsTests
     }
 
     // Jellyfin's SaveTunerHost
-    private static async Task<TunerHostInfo> Save(LiveTv.HeadendTunerHost host, TunerHostInfo info)
+    private static async Task<TunerHostInfo> Save(Headend.LiveTv.HeadendTunerHost host, TunerHostInfo info)
     {
         await host.Validate(info);
         info.Id ??= Guid.NewGuid().ToString("N");

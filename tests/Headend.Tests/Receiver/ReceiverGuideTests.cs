@@ -14,7 +14,7 @@ namespace Headend.Tests.Receiver;
 
 public sealed class ReceiverGuideTests
 {
-    // The sync after the licence check saves the guide that Jellyfin's guide refresh reads.
+    // Without a licence the sync reports the gate's reason; what follows the gate saves the guide that Jellyfin's guide refresh reads.
     [Fact]
     public async Task Guide_sync_saves_what_the_listings_provider_answers()
     {
@@ -22,6 +22,8 @@ public sealed class ReceiverGuideTests
         EpgStore.Save("t5", new TunerGuide());
         var sync = new EpgSync(Fake<ILiveTvManager>.Of(), Fake<ITaskManager>.Of(), NullLoggerFactory.Instance);
 
+        Assert.False(await sync.SyncAsync(tuner, default));
+        Assert.Equal(Headend.Licensing.LicenseGate.Reason, sync.LastError);
         Assert.True(await sync.SyncFromBoxAsync(tuner, default));
         Assert.False(await sync.SyncFromBoxAsync(tuner, default)); // merged with the stored guide: no change
         Assert.Equal(["Matinal", "Drumul spre casă", "Jurnalul serii"], EpgStore.Get("t5")!.Channels[Box.Ids[1]].Select(p => p.Title));
