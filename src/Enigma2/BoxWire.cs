@@ -64,6 +64,12 @@ internal sealed class EpgEvent
     public string ServiceReference { get; set; } = string.Empty;
 }
 
+internal sealed class PowerStateResponse
+{
+    [JsonPropertyName("instandby")]
+    public bool InStandby { get; set; }
+}
+
 internal sealed class AboutResponse
 {
     [JsonPropertyName("info")]

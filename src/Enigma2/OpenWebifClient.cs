@@ -69,7 +69,10 @@ public sealed class OpenWebifClient
             Join(info.Brand, info.Model),
             Join(info.ImageDistro, info.ImageVersion),
             info.WebifVersion,
-            info.Tuners.Select(t => new BoxTuner(t.Name ?? string.Empty, t.Type ?? string.Empty, !string.IsNullOrWhiteSpace(t.Live) || !string.IsNullOrWhiteSpace(t.Recording))).ToList());
+            info.Tuners.Select(t => new BoxTuner(t.Name ?? string.Empty, t.Type ?? string.Empty, !string.IsNullOrWhiteSpace(t.Live) || !string.IsNullOrWhiteSpace(t.Recording))
+            {
+                IsRecording = !string.IsNullOrWhiteSpace(t.Recording),
+            }).ToList());
     }
 
     public async Task<IReadOnlyList<Bouquet>> GetBouquetsAsync(bool radio, CancellationToken cancellationToken)
@@ -115,6 +118,14 @@ public sealed class OpenWebifClient
                 e.Genre ?? string.Empty))
             .ToList();
     }
+
+    /// <summary>True cand boxa e in standby (<c>/api/powerstate</c>).</summary>
+    public async Task<bool> GetPowerStateAsync(CancellationToken cancellationToken)
+        => (await GetAsync<PowerStateResponse>("/api/powerstate", RequestTimeout, cancellationToken).ConfigureAwait(false)).InStandby;
+
+    /// <summary>Schimba starea de alimentare (4 = trezire, 5 = standby); raspunde daca boxa a ramas in standby.</summary>
+    public async Task<bool> SetPowerStateAsync(int newState, CancellationToken cancellationToken)
+        => (await GetAsync<PowerStateResponse>("/api/powerstate?newstate=" + newState.ToString(CultureInfo.InvariantCulture), RequestTimeout, cancellationToken).ConfigureAwait(false)).InStandby;
 
     /// <summary>Fluxul MPEG-TS al serviciului, de pe portul de stream al boxei, cu autentificarea ei; raspunsul vine dupa antete.</summary>
     public async Task<HttpResponseMessage> OpenStreamAsync(ServiceReference service, CancellationToken cancellationToken)

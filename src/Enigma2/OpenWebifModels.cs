@@ -18,6 +18,9 @@ public sealed record BoxProgram(
 /// <summary>Un tuner fizic al unui receptor.</summary>
 public sealed record BoxTuner(string Name, string Type, bool IsBusy)
 {
+    /// <summary>Tunerul inregistreaza (o salvare a utilizatorului e in curs).</summary>
+    public bool IsRecording { get; init; }
+
     /// <summary>
     /// Sistemul de transport dedus din tipul pe care il raporteaza boxa pentru
     /// tuner - de pilda <c>"DVB-C"</c>, <c>"DVB-T2"</c>, <c>"DVB-S2"</c>.

@@ -61,6 +61,11 @@ public partial class HeadendTunerHost
                 await victim.CloseAsync("face loc pentru " + name).ConfigureAwait(false);
             }
 
+            if (Monitoring.BoxWatchdog.Instance is { } watchdog)
+            {
+                await watchdog.WakeAsync(tuner, cancellationToken).ConfigureAwait(false);
+            }
+
             Logger.LogInformation("Headend: deschid {0} (mux {1})", name, mux);
             var opened = await StreamBroker.Instance.OpenStreamAsync(name, open, timeout, TimeSpan.Zero, cancellationToken, transform, TimeSpan.Zero)
                 .ConfigureAwait(false);
