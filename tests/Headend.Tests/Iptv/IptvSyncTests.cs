@@ -24,6 +24,7 @@ public class IptvSyncTests
             """[{"id":"ProTV.ro","name":"Pro TV","country":"RO","categories":["general"]}]""",
             $$"""[{"channel":"ProTV.ro","url":"{{http.Url}}live.m3u8"}]""");
         IptvCatalog.Save(new IptvData());
+        TestPlugin.LiveTv.TunerHosts = []; // no receiver channels to mark duplicates of
 
         await new IptvSync(Fake<ILiveTvManager>.Of(), NullLoggerFactory.Instance).RefreshAsync(CancellationToken.None);
 
