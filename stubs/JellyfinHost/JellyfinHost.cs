@@ -1,7 +1,7 @@
 // Stands in for the Jellyfin server (10.11) around the plugin: creates the real Headend Plugin over a data folder and
 // migrates its settings, calls PluginServiceRegistrator, maps the plugin's controllers (its IStartupFilters and hosted
 // services run as ASP.NET runs them), registers the stand-ins of the Jellyfin services the plugin takes, answers
-// errors and authenticates as Jellyfin does, and serves the few Jellyfin endpoints of Web.cs.
+// errors, authenticates and writes its log file as Jellyfin does, and serves the few Jellyfin endpoints of Web.cs.
 using System.Security;
 using System.Security.Authentication;
 using System.Text.Json;
@@ -46,6 +46,7 @@ public sealed class JellyfinHost : IAsyncDisposable
         var services = builder.Services;
 
         var paths = new ServerPaths(Path.GetFullPath(dataFolder));
+        builder.Logging.AddProvider(new FileLog(Path.Combine(paths.LogDirectoryPath, $"log_{DateTime.Now:yyyyMMdd}.log")));
         var xml = new XmlFiles();
         var config = new ServerConfig(paths, xml);
         var host = new ServerHost(paths, url);
@@ -137,6 +138,37 @@ public sealed class JellyfinHost : IAsyncDisposable
             context.RequestServices.GetRequiredService<ILogger<JellyfinHost>>().LogError(e, "Error processing request {Path}", context.Request.Path);
             context.Response.ContentType = "text/plain; charset=utf-8";
             await context.Response.WriteAsync(e.Message).ConfigureAwait(false);
+        }
+    }
+
+    // As Jellyfin's file log (log/log_<date>.log, Serilog's line format), which the plugin's log endpoints read.
+    private sealed class FileLog(string file) : ILoggerProvider
+    {
+        private readonly StreamWriter _writer = new(new FileStream(file, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete)) { AutoFlush = true };
+
+        public ILogger CreateLogger(string categoryName) => new Category(_writer, categoryName);
+
+        public void Dispose() => _writer.Dispose();
+
+        private sealed class Category(StreamWriter writer, string name) : ILogger
+        {
+            public IDisposable? BeginScope<TState>(TState state)
+                where TState : notnull => null;
+
+            public bool IsEnabled(LogLevel logLevel) => logLevel != LogLevel.None;
+
+            public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
+            {
+                string level = logLevel switch { LogLevel.Trace => "VRB", LogLevel.Debug => "DBG", LogLevel.Information => "INF", LogLevel.Warning => "WRN", LogLevel.Error => "ERR", _ => "FTL" };
+                lock (writer)
+                {
+                    writer.WriteLine($"[{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss.fff zzz}] [{level}] [{Environment.CurrentManagedThreadId}] {name}: {formatter(state, exception)}");
+                    if (exception is not null)
+                    {
+                        writer.WriteLine(exception);
+                    }
+                }
+            }
         }
     }
 

@@ -1,6 +1,6 @@
 // Stands in for the Jellyfin endpoints that the plugin's pages and a viewer need: plugin pages inside a minimal
-// dashboard shell, plugin configuration, Live TV channels and programmes, open/read/close a channel's live stream,
-// RefreshGuide, users and sign-in, playback reports and sessions, the activity log.
+// dashboard shell, plugin configuration, Live TV channels and programmes, open/read/close a channel's live stream (also
+// through playback info), RefreshGuide, the server configuration, users and sign-in, playback reports and sessions, the activity log.
 using System.Text.Json;
 using MediaBrowser.Controller.LiveTv;
 using MediaBrowser.Model.Entities;
@@ -54,6 +54,10 @@ public static class Web
             library.Channel(itemId) is { } channel
                 ? Results.Ok(new { MediaSource = await streams.OpenAsync(channel, context.RequestAborted) })
                 : Results.NotFound()).RequireAuthorization();
+        app.MapPost("/Items/{itemId:guid}/PlaybackInfo", async (Guid itemId, LibraryStore library, LiveStreamStore streams, HttpContext context) =>
+            library.Channel(itemId) is { } channel
+                ? Results.Ok(new { MediaSources = new[] { await streams.OpenAsync(channel, context.RequestAborted) }, PlaySessionId = Guid.NewGuid().ToString("N") })
+                : Results.NotFound()).RequireAuthorization();
         app.MapGet("/LiveTv/LiveStreamFiles/{id}/stream.ts", (string id, LiveStreamStore streams) =>
             streams.GetLiveStreamInfoByUniqueId(id) is { } stream ? Results.Stream(stream.GetStream(), "video/mp2t") : Results.NotFound());
         app.MapPost("/LiveStreams/Close", async (string liveStreamId, LiveStreamStore streams) =>
@@ -62,6 +66,7 @@ public static class Web
             return Results.NoContent();
         }).RequireAuthorization();
 
+        app.MapGet("/System/Configuration", (ServerConfig config) => config.Configuration).RequireAuthorization();
         app.MapGet("/ScheduledTasks", (GuideTask guide) => new[] { new { guide.Id, guide.Key, guide.Name, guide.State, guide.LastExecutionResult } })
             .RequireAuthorization(Admin);
         app.MapPost("/ScheduledTasks/Running/{id}", (string id, GuideTask guide) =>
