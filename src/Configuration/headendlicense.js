@@ -1,5 +1,6 @@
 // Pagina Licență: statusul licenței, cererile către serverul de licențe și jurnalul pentru suport.
-const ro = (document.documentElement.lang || navigator.language || '').toLowerCase().startsWith('ro');
+// Limba serverului (UICulture), ca pagina principală; altfel a browserului.
+let ro = (document.documentElement.lang || navigator.language || '').toLowerCase().startsWith('ro');
 const t = (r, e) => (ro ? r : e);
 // Jellyfin răspunde cu PascalCase; se acceptă și camelCase.
 const v = (o, k) => (o[k] !== undefined ? o[k] : o[k.charAt(0).toLowerCase() + k.slice(1)]);
@@ -17,7 +18,7 @@ function api(path, method, body, dataType) {
 
 export default function (view) {
     const $ = (id) => view.querySelector('#' + id);
-    view.querySelectorAll('[data-ro]').forEach((el) => { el.textContent = t(el.dataset.ro, el.dataset.en); });
+    const translate = () => view.querySelectorAll('[data-ro]').forEach((el) => { el.textContent = t(el.dataset.ro, el.dataset.en); });
 
     const fail = (target) => (e) => { $(target).textContent = t('Eroare: ', 'Error: ') + (e && (e.status || e.message) || e); };
 
@@ -76,5 +77,9 @@ export default function (view) {
         api('Logs/Consent', 'POST', { Enabled: $('hlConsent').checked }).then(load).catch(fail('hlLogResult'));
     });
 
-    view.addEventListener('viewshow', () => { load().catch(fail('hlResult')); });
+    view.addEventListener('viewshow', () => {
+        ApiClient.fetch({ url: ApiClient.getUrl('System/Configuration'), type: 'GET', dataType: 'json' })
+            .then((c) => { ro = /^ro/i.test(c.UICulture || ''); }, () => {})
+            .then(() => { translate(); return load(); }).catch(fail('hlResult'));
+    });
 }
