@@ -127,9 +127,15 @@ public class IptvTunerHost : HeadendTunerBase
         }
     }
 
-    private async Task<ILiveStream> OpenAsync(TunerHostInfo tuner, ChannelInfo tunerChannel, Action<string> reportMode, CancellationToken cancellationToken)
+    private Task<ILiveStream> OpenAsync(TunerHostInfo tuner, ChannelInfo tunerChannel, Action<string> reportMode, CancellationToken cancellationToken)
     {
         Licensing.LicenseGate.Require();
+        return OpenPreparedAsync(tuner, tunerChannel, reportMode, cancellationToken);
+    }
+
+    /// <summary>What follows the licence check: attach to the channel's running feed or open it, then hand it to Jellyfin.</summary>
+    internal async Task<ILiveStream> OpenPreparedAsync(TunerHostInfo tuner, ChannelInfo tunerChannel, Action<string> reportMode, CancellationToken cancellationToken)
+    {
         IptvChannel channel = IptvCatalog.Get(tunerChannel.TunerChannelId ?? string.Empty)
             ?? throw new InvalidOperationException(Localization.L.T(
                 "Canalul " + tunerChannel.Name + " nu mai e în lista canalelor de internet; reîmprospătează canalele.",
