@@ -229,32 +229,32 @@ public sealed class XmltvSource : IEpgSource
                         switch (sub.Name)
                         {
                             case "title" when program.Title.Length == 0:
-                                program.Title = sub.ReadElementContentAsString().Trim();
+                                program.Title = sub.ReadString().Trim();
                                 break;
                             case "sub-title":
-                                program.SubTitle = sub.ReadElementContentAsString().Trim();
+                                program.SubTitle = sub.ReadString().Trim();
                                 break;
                             case "desc" when program.Description is null:
-                                program.Description = sub.ReadElementContentAsString().Trim();
+                                program.Description = sub.ReadString().Trim();
                                 break;
                             case "category":
-                                program.Categories.Add(sub.ReadElementContentAsString().Trim());
+                                program.Categories.Add(sub.ReadString().Trim());
                                 break;
                             case "director":
-                                program.Directors.Add(sub.ReadElementContentAsString().Trim());
+                                program.Directors.Add(sub.ReadString().Trim());
                                 break;
                             case "actor":
-                                program.Actors.Add(sub.ReadElementContentAsString().Trim());
+                                program.Actors.Add(sub.ReadString().Trim());
                                 break;
                             case "date":
-                                var date = sub.ReadElementContentAsString().Trim();
+                                var date = sub.ReadString().Trim();
                                 program.Year = date.Length >= 4 && Int32.TryParse(date.AsSpan(0, 4), NumberStyles.Integer, CultureInfo.InvariantCulture, out var year) ? year : null;
                                 break;
                             case "icon" when program.ImageUrl is null:
                                 program.ImageUrl = sub.GetAttribute("src");
                                 break;
                             case "episode-num" when sub.GetAttribute("system") == "xmltv_ns":
-                                var parts = sub.ReadElementContentAsString().Split('.');
+                                var parts = sub.ReadString().Split('.');
                                 if (parts.Length >= 2)
                                 {
                                     // xmltv_ns is zero-based, "/N" the part count
@@ -265,7 +265,7 @@ public sealed class XmltvSource : IEpgSource
                                 break;
                             case "value" when program.Rating is null:
                                 // the certification sits in the rating's <value>; the first one wins
-                                program.Rating = EpgHttp.NormalizeRating(sub.ReadElementContentAsString());
+                                program.Rating = EpgHttp.NormalizeRating(sub.ReadString());
                                 break;
                         }
                     }

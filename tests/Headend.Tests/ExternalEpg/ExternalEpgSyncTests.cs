@@ -3,9 +3,14 @@ using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using Headend.Channels;
+using Headend.Epg;
 using Headend.Epg.External;
+using Headend.LiveTv;
+using Headend.Tests.Receiver;
 using Headend.Tests.Support;
 using MediaBrowser.Controller.LiveTv;
+using MediaBrowser.Model.LiveTv;
+using MediaBrowser.Model.Tasks;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -96,6 +101,39 @@ public sealed class ExternalEpgSyncTests
         Assert.True(File.Exists(Path.Combine(Plugin.Instance!.EpgDirectory, "external-xmltv.json.gz")));
         var served = ExternalEpgSync.ProgramsFor(settings, "1", "Canal 1", now.ToUnixTimeSeconds(), now.AddHours(4).ToUnixTimeSeconds());
         Assert.Equal(2, served.Single(s => s.Source == "xmltv").Programs.Count);
+    }
+
+    // Jellyfin's guide after both syncs: the receiver's programmes, enriched by the XMLTV file, which fills the gap after them.
+    [Fact]
+    public async Task OwnXmltvMergesWithTheReceiverGuideInJellyfinsGuide()
+    {
+        var (channel, file) = (Box.Ids[1], Path.Combine(TestPlugin.Folder, "receiver-guide.xml")); // Alfa TV HD: Matinal, Drumul spre casă, Jurnalul serii
+        var tuner = Box.Tuner(c =>
+        {
+            (c.EpgXmltvEnabled, c.EpgXmltvLocation) = (true, file);
+            c.EpgChannelMappings = [new EpgChannelMapping { ChannelId = channel, Source = "xmltv", SourceChannelId = "alfa" }];
+        });
+        await new EpgSync(Fake<ILiveTvManager>.Of(), Fake<ITaskManager>.Of(), NullLoggerFactory.Instance).SyncFromBoxAsync(tuner, default);
+        var provider = new HeadendListingsProvider([Box.Host()], NullLogger<HeadendListingsProvider>.Instance);
+        await provider.GetChannels(new ListingsProviderInfo(), default); // Jellyfin reads the channels first
+        var evening = EpgStore.Get("t5")!.Channels[channel].Single(p => p.Title == "Jurnalul serii");
+        string Time(long unix) => DateTimeOffset.FromUnixTimeSeconds(unix).ToString("yyyyMMddHHmmss +0000", CultureInfo.InvariantCulture);
+        File.WriteAllText(file, $"""
+            <tv><channel id="alfa"><display-name>Alfa</display-name></channel>
+            <programme channel="alfa" start="{Time(evening.Start)}" stop="{Time(evening.End)}"><title>Jurnal</title><sub-title>Ediția de seară</sub-title><desc>Știrile zilei.</desc><category>Actualitati</category></programme>
+            <programme channel="alfa" start="{Time(evening.End)}" stop="{Time(evening.End + 3600)}"><title>Noapte de film</title></programme></tv>
+            """);
+        ExternalEpgStore.Get("xmltv").Channels.Clear();
+        ExternalEpgStore.Get("xmltv").Guides.Clear();
+        var (settings, sync) = (Plugin.Instance!.Configuration, NewSync());
+        var (source, days) = ExternalEpgSync.EnabledSources(settings).Single();
+        Assert.True(await sync.SyncSourceAsync(source, days, sync.TargetChannels(settings), settings, default));
+
+        var programs = (await provider.GetProgramsAsync(new ListingsProviderInfo(), "headend_t5_" + channel, DateTime.UtcNow.AddHours(-3), DateTime.UtcNow.AddHours(6), default)).ToList();
+
+        Assert.Equal(["Matinal", "Drumul spre casă", "Jurnalul serii", "Noapte de film"], programs.Select(p => p.Name));
+        Assert.Equal(("Știrile zilei.", "Ediția de seară", "News/Current Affairs Actualitati"), (programs[2].Overview, programs[2].EpisodeTitle, string.Join(' ', programs[2].Genres)));
+        Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(evening.End).UtcDateTime, programs[3].StartDate);
     }
 
     [Fact]
