@@ -4,11 +4,13 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Loader;
 using System.Text.Json;
+using Headend.Tests.Licensing;
 using Headend.Tests.Support;
 
 namespace Headend.Tests.Host;
 
-public class JellyfinHostTests
+// The plugin asks the licence server at start: the licence stand-in, as the start command runs it.
+public class JellyfinHostTests : IClassFixture<LicenseStandIn>
 {
     [Fact]
     public async Task PluginEndpointAnswersTheAdministratorThroughTheHost()
