@@ -14,14 +14,17 @@ public sealed class TvPageController : ControllerBase
     /// <summary>The TV page entrypoint.</summary>
     [HttpGet("Tv")]
     [AllowAnonymous]
-    public ActionResult GetTvPage()
+    public ActionResult GetTvPage() => EmbeddedPage(this, "Headend.Web.tv.html", "Pagina TV lipseste din plugin.");
+
+    /// <summary>A page embedded in the plugin, served with the page headers.</summary>
+    internal static ActionResult EmbeddedPage(ControllerBase controller, string resource, string missing)
     {
-        using var stream = typeof(TvPageController).Assembly.GetManifestResourceStream("Headend.Web.tv.html")
-            ?? throw new FileNotFoundException("Pagina TV lipseste din plugin.");
+        using var stream = typeof(TvPageController).Assembly.GetManifestResourceStream(resource)
+            ?? throw new FileNotFoundException(missing);
         using var reader = new StreamReader(stream);
-        Response.Headers.CacheControl = "no-cache";
-        Response.Headers["X-Frame-Options"] = "DENY";
-        Response.Headers["Referrer-Policy"] = "no-referrer";
-        return Content(reader.ReadToEnd(), "text/html; charset=utf-8");
+        controller.Response.Headers.CacheControl = "no-cache";
+        controller.Response.Headers["X-Frame-Options"] = "DENY";
+        controller.Response.Headers["Referrer-Policy"] = "no-referrer";
+        return controller.Content(reader.ReadToEnd(), "text/html; charset=utf-8");
     }
 }

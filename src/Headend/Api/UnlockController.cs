@@ -1,4 +1,3 @@
-using System.IO;
 using Headend.Adult;
 using Headend.Localization;
 using MediaBrowser.Controller.Library;
@@ -26,15 +25,7 @@ public sealed class UnlockController : ControllerBase
     [HttpGet("Unlock")]
     [AllowAnonymous]
     public ActionResult GetUnlockPage()
-    {
-        using var stream = typeof(UnlockController).Assembly.GetManifestResourceStream("Headend.Web.unlock.html")
-            ?? throw new FileNotFoundException("Pagina de deblocare lipseste din plugin.");
-        using var reader = new StreamReader(stream);
-        Response.Headers.CacheControl = "no-cache";
-        Response.Headers["X-Frame-Options"] = "DENY";
-        Response.Headers["Referrer-Policy"] = "no-referrer";
-        return Content(reader.ReadToEnd(), "text/html; charset=utf-8");
-    }
+        => TvPageController.EmbeddedPage(this, "Headend.Web.unlock.html", "Pagina de deblocare lipseste din plugin.");
 
     /// <summary>GET <c>/Headend/Unlock/Status</c> — starea protectiei pentru utilizatorul conectat.</summary>
     [HttpGet("Unlock/Status")]
