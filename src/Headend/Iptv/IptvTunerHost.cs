@@ -215,18 +215,7 @@ public class IptvTunerHost : HeadendTunerBase
 
         MediaSourceInfo mediaSource = HeadendTunerHost.CreateMediaSource(tuner, tunerChannel, string.Empty);
         var stream = new HeadendLiveStream(feed, mediaSource, tuner.Id ?? string.Empty, _mediaSources, _appHost, Logger, () => Settings);
-
-        try
-        {
-            using var openTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-            await stream.Open(openTimeout.Token).ConfigureAwait(false);
-            return stream;
-        }
-        catch (Exception)
-        {
-            await stream.Close().ConfigureAwait(false);
-            throw;
-        }
+        return await stream.HandOverAsync().ConfigureAwait(false);
     }
 
     public override Task<List<ProgramInfo>> GetProgramsAsync(TunerHostInfo tuner, string tunerChannelId, DateTimeOffset startDateUtc, DateTimeOffset endDateUtc, CancellationToken cancellationToken)

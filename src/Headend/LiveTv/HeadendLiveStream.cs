@@ -45,6 +45,22 @@ internal sealed class HeadendLiveStream : ILiveStream
 
     public string UniqueId { get; } = Guid.NewGuid().ToString("N", CultureInfo.InvariantCulture);
 
+    /// <summary>Deschide fluxul pentru Jellyfin, cel mult 30 s; daca nu se poate, il inchide.</summary>
+    internal async Task<ILiveStream> HandOverAsync()
+    {
+        try
+        {
+            using var openTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+            await Open(openTimeout.Token).ConfigureAwait(false);
+            return this;
+        }
+        catch (Exception)
+        {
+            await Close().ConfigureAwait(false);
+            throw;
+        }
+    }
+
     /// <summary>Alege locul de intrare in feed si da lui Jellyfin adresa de unde citeste.</summary>
     public async Task Open(CancellationToken openCancellationToken)
     {

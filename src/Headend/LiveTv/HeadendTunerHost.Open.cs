@@ -92,16 +92,6 @@ public partial class HeadendTunerHost
         }
 
         var stream = new HeadendLiveStream(feed, CreateMediaSource(tuner, tunerChannel, string.Empty), tunerId, _mediaSources, _appHost, Logger, () => Settings);
-        try
-        {
-            using var openTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-            await stream.Open(openTimeout.Token).ConfigureAwait(false);
-            return stream;
-        }
-        catch (Exception)
-        {
-            await stream.Close().ConfigureAwait(false);
-            throw;
-        }
+        return await stream.HandOverAsync().ConfigureAwait(false);
     }
 }
