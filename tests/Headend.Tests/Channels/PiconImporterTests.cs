@@ -1,5 +1,4 @@
 using Headend.Channels;
-using Headend.Tests.Iptv;
 using Headend.Tests.Support;
 using SkiaSharp;
 using Xunit;

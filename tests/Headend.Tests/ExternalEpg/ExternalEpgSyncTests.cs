@@ -1,7 +1,5 @@
 using System.Diagnostics;
 using System.Globalization;
-using System.Net;
-using System.Net.Sockets;
 using Headend.Channels;
 using Headend.Epg;
 using Headend.Epg.External;
@@ -82,9 +80,9 @@ public sealed class ExternalEpgSyncTests
             """;
         var file = Path.Combine(TestPlugin.Folder, "guide.xml");
         File.WriteAllText(file, xml);
-        string? url = null;
-        using var listener = overHttp ? Serve(xml, out url) : null;
-        var settings = Settings("xmltv", location: url ?? file, channels: "1");
+        using var http = new LocalHttp();
+        http.Routes["/guide.xml"] = (200, "application/xml", System.Text.Encoding.UTF8.GetBytes(xml));
+        var settings = Settings("xmltv", location: overHttp ? http.Url + "guide.xml" : file, channels: "1");
         var stored = ExternalEpgStore.Get("xmltv");
         stored.Channels.Clear();
         stored.Guides.Clear();
@@ -204,30 +202,5 @@ public sealed class ExternalEpgSyncTests
         Assert.Single(failed.Guides["s1"].Programs);
         Assert.NotNull(ExternalEpgStore.Get(good).LastSync);
         Assert.Single(ExternalEpgStore.Get(good).Guides["s1"].Programs);
-    }
-
-    private static HttpListener Serve(string body, out string url)
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        url = $"http://127.0.0.1:{port}/guide.xml";
-        var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await listener.GetContextAsync(); }
-                catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException) { return; }
-                var bytes = System.Text.Encoding.UTF8.GetBytes(body);
-                await context.Response.OutputStream.WriteAsync(bytes);
-                context.Response.Close();
-            }
-        });
-        return listener;
     }
 }

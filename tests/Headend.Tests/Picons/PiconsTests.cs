@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Headend.Api;
 using Headend.Channels;
-using Headend.Tests.Iptv;
 using Headend.Tests.Support;
 using MediaBrowser.Model.LiveTv;
 using Microsoft.AspNetCore.Http;

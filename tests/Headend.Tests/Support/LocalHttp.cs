@@ -3,7 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using SkiaSharp;
 
-namespace Headend.Tests.Iptv;
+namespace Headend.Tests.Support;
 
 /// <summary>A test's own HTTP server on 127.0.0.1: a fixed answer per path, the request headers it saw.</summary>
 internal sealed class LocalHttp : IDisposable
