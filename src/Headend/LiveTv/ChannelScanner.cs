@@ -106,6 +106,7 @@ public sealed class ChannelScanner : Microsoft.Extensions.Hosting.IHostedService
         int fresh = 0;
         foreach (var tuner in Platform.LiveTvSources.GetTunerHostInfos(_liveTvManager, HeadendTunerHost.TunerType))
         {
+            var client = BoxConnection.CreateClient(tuner);
             foreach (var c in ChannelRules.Apply(ChannelCatalog.Get(tuner.Id), settings).Where(c => c.Visible && !c.Source.IsRadio))
             {
                 if (StreamProfileCache.Get(c.Source.Id, maxAge) != null)
@@ -114,7 +115,6 @@ public sealed class ChannelScanner : Microsoft.Extensions.Hosting.IHostedService
                 }
                 else if (ServiceReference.TryParse(c.Source.ServiceReference, out var service))
                 {
-                    var client = BoxConnection.CreateClient(tuner);
                     channels.Add(new Channel(c.Source.Id, c.Name, ct => client.OpenStreamAsync(service, ct)));
                 }
             }
