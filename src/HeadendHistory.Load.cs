@@ -18,11 +18,7 @@ public sealed partial class HeadendHistory
             {
                 data = JsonSerializer.Deserialize<HistoryData>(File.ReadAllText(path));
             }
-            catch (IOException ex)
-            {
-                _logger.LogWarning(ex, "Headend: istoricul nu a putut fi citit, pornesc cu unul gol");
-            }
-            catch (UnauthorizedAccessException ex)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 _logger.LogWarning(ex, "Headend: istoricul nu a putut fi citit, pornesc cu unul gol");
             }

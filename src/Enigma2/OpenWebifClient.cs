@@ -209,7 +209,6 @@ public sealed class ServiceReference
     private ServiceReference(uint[] fields, string path)
     {
         Fields = fields;
-        Path = path;
         _text = string.Join(':', fields.Select(Hex)) + ":" + path;
 
         var key = (uint[])fields.Clone();
@@ -219,9 +218,6 @@ public sealed class ServiceReference
 
     /// <summary>Cele zece campuri numerice (tip, flaguri, tipul serviciului, SID, TSID, ONID, namespace, ...).</summary>
     internal IReadOnlyList<uint> Fields { get; }
-
-    /// <summary>Calea (adresa unui flux de internet), codata ca in referinta; goala la DVB.</summary>
-    internal string Path { get; }
 
     /// <summary>Cheia canalului si a ghidului salvat: campurile fara flaguri ("1_0_19_132F_3EF_1_C00000_0_0_0").</summary>
     public string StableId { get; }

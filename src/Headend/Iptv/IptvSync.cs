@@ -205,8 +205,8 @@ public sealed class IptvSync(
             // acolo se marchează ca duplicat.
             var native = LiveTvSources.GetTunerHostInfos(_liveTvManager, "headend")
                 .SelectMany(t => ChannelRules.Apply(ChannelCatalog.Get(t.Id), settings))
-                .Where(c => c.Visible || c.HdTwin != null).Select(c => c.Name).ToList();
-            if (native.Count > 0) IptvCatalog.MarkDuplicates(built, native, IptvOrgCatalog.Match);
+                .Where(c => c.Visible || c.HdTwin != null).Select(c => c.Name);
+            IptvCatalog.MarkDuplicates(built, native, IptvOrgCatalog.Match);
             var result2 = new IptvData
             {
                 Channels = built,

@@ -1,4 +1,3 @@
-using System.Reflection;
 using Headend.Channels;
 using Headend.Enigma2;
 using Headend.Licensing;
@@ -183,16 +182,4 @@ public sealed class ChannelScanner : Microsoft.Extensions.Hosting.IHostedService
         Status.Running = false;
         Status.LastStop ??= T("terminată", "finished");
     }
-}
-
-/// <summary>Ce declara serverul TaldeRo care ruleaza.</summary>
-public static class TalderoServer
-{
-    private static readonly HashSet<string> Features = (Assembly.GetEntryAssembly()?.GetCustomAttributes<AssemblyMetadataAttribute>() ?? [])
-        .Where(a => a.Key == "TaldeRo.Feature" && a.Value != null)
-        .Select(a => a.Value!)
-        .ToHashSet(StringComparer.OrdinalIgnoreCase);
-
-    /// <summary>True doar daca serverul declara functia (atributul <c>AssemblyMetadata("TaldeRo.Feature", ...)</c>); Jellyfin nu declara niciuna.</summary>
-    public static bool Has(string feature) => Features.Contains(feature);
 }

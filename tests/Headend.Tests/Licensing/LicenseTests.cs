@@ -114,6 +114,24 @@ public sealed class LicenseTests(LicenseStandIn standIn) : IClassFixture<License
     }
 
     [Fact]
+    public async Task A_saved_active_state_opens_nothing_while_the_server_cannot_be_reached()
+    {
+        var (_, secrets, folder) = NewClient();
+        File.WriteAllText(Path.Combine(folder, LicenseClient.StateFile), """{"Mode":"Active","KeyMasked":"****0000"}""");
+        var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        closed.Start();
+        int port = ((System.Net.IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+        var client = new LicenseClient(folder, secrets, ServerId, "http://127.0.0.1:" + port, NullLogger.Instance);
+
+        LicenseFlowResult result = await client.FlowAsync("check");
+
+        Assert.Equal("unreachable", result.Status);
+        Assert.Equal("****0000", client.State.KeyMasked);
+        Assert.False(LicenseGate.Allows(client.State, DateTimeOffset.UtcNow));
+    }
+
+    [Fact]
     public async Task Refused_activation_stores_no_key_and_gives_the_refusal_as_reason()
     {
         var (client, secrets, _) = NewClient();
@@ -185,23 +203,6 @@ public sealed class LicenseTests(LicenseStandIn standIn) : IClassFixture<License
     }
 
     [Fact]
-    public void Select_keeps_the_marked_lines_and_Redact_strips_password_url_token_and_email()
-    {
-        string[] lines =
-        [
-            "[INF] Headend: http://provider.example/play/x?token=SECRET123 password=hunter2 de la ana@example.com",
-            "[INF] Emby.Server: pornit",
-        ];
-
-        string kept = Assert.Single(LicenseSecurity.Select(lines, ["Headend"]));
-
-        Assert.Contains("provider.example", kept);
-        Assert.DoesNotContain("SECRET123", kept);
-        Assert.DoesNotContain("hunter2", kept);
-        Assert.DoesNotContain("ana@example.com", kept);
-    }
-
-    [Fact]
     public void Export_gives_a_zip_and_a_gz_of_the_plugin_lines_redacted()
     {
         var controller = new LogsController(Paths);
@@ -216,8 +217,11 @@ public sealed class LicenseTests(LicenseStandIn standIn) : IClassFixture<License
         Assert.All(new[] { fromZip, fromGz }, text =>
         {
             Assert.Contains("Headend: deschid", text);
+            Assert.Contains("provider.example", text);
             Assert.DoesNotContain("Emby.Server", text);
             Assert.DoesNotContain("hunter2", text);
+            Assert.DoesNotContain("SECRET123", text);
+            Assert.DoesNotContain("ana@example.com", text);
         });
     }
 }

@@ -1,4 +1,5 @@
 using Headend.Adult;
+using Headend.Iptv;
 using Headend.LiveTv;
 using Headend.Tests.Support;
 using MediaBrowser.Controller;
@@ -141,14 +142,25 @@ public sealed class WatchingTests : IDisposable
     [Fact]
     public async Task AdultChannelIsRefusedWhileLocked()
     {
-        // PrepareChannel asks the licence first, so its PIN check is reached here as it calls AdultGuard.
+        // What follows the licence check: the PIN check refuses before the source is asked.
         TestPlugin.Create(c => c.AdultProtectionEnabled = true);
+        IptvCatalog.Save(new IptvData { Channels = [new IptvChannel { Id = "iptv_adult", Name = "Adult TV", Url = _server.Url + "live" }] });
         var guard = new AdultGuard(new FakeUsers().Manager, Fake<ISessionManager>.Of(
             ("add_PlaybackStart", _ => null), ("add_PlaybackProgress", _ => null),
             ("remove_PlaybackStart", _ => null), ("remove_PlaybackProgress", _ => null)), NullLoggerFactory.Instance);
         await guard.StartAsync(CancellationToken.None);
-        Assert.True(AdultGuard.ProtectionEnabled && AdultGuard.Instance?.AllowsAdultStream() != true);
-        await guard.StopAsync(CancellationToken.None);
+        var iptv = new IptvTunerHost(Fake<IServerConfigurationManager>.Of(), Fake<IServerApplicationHost>.Of(), Fake<IMediaSourceManager>.Of(), NullLogger<IptvTunerHost>.Instance);
+        try
+        {
+            var refused = await Assert.ThrowsAsync<LiveTvConflictException>(() => iptv.OpenPreparedAsync(IptvTunerHost.CreateDefaultConfiguration(),
+                new ChannelInfo { Name = "Adult TV", TunerChannelId = "iptv_adult", Tags = ["headend-adult"] }, _ => { }, CancellationToken.None));
+            Assert.Contains("/Headend/Unlock", refused.Message);
+            Assert.Equal(0, _server.Connections);
+        }
+        finally
+        {
+            await guard.StopAsync(CancellationToken.None);
+        }
     }
 
     public void Dispose()
