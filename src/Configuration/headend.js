@@ -200,6 +200,8 @@ export default function (view) {
     // picked: the receiver in the editor ('' = a new one), undefined until the first status.
     let cfg = {}, genres = [], tuner = {}, options = {}, bouquets = [], poll, picked;
     let channelsShown = false, usersShown = false;
+    // piconFor: the channel whose picker is open; previewToken: its last preview.
+    let piconFor, previewToken, typing;
 
     const settings = card => SETTINGS[card].map(([k, r, e, o]) => field('k', k, T(r, e), cfg[k], o)).join('');
     const section = (title, body) => `<div class="verticalSection"><h2 class="sectionTitle">${esc(title)}</h2>${body}</div>`;
@@ -217,17 +219,17 @@ export default function (view) {
         $('.hSaveText').textContent = T('Salvează setările', 'Save the settings');
         $('.hCards').innerHTML = [
             `<p><a is="emby-linkbutton" class="button-link" href="#/configurationpage?name=headendlicense">${esc(T('Licență', 'License'))}</a></p>`,
-            section(T('Stare', 'Status'), `<div class="hStatus"></div><h3>${esc(T('Paznicul receptorului', 'Receiver watchdog'))}</h3><div class="hWatchdog"></div>`
+            section(T('Stare', 'Status'), `<div class="hStatus"></div><h3>${esc(T('Scanarea nocturnă a canalelor', 'Nightly channel scan'))}</h3><div class="hScan"></div><h3>${esc(T('Paznicul receptorului', 'Receiver watchdog'))}</h3><div class="hWatchdog"></div>`
                 + `<div class="hButtons">${button('status', T('Reîmprospătează', 'Refresh'))}${button('restart', T('Restart enigma2', 'Restart enigma2'))}${button('reboot', T('Reboot receptor', 'Reboot the receiver'))}</div>`
                 + `<h3>${esc(T('Cheile SSH ale receptorului', 'Receiver SSH host keys'))}</h3><div class="hKeys"></div>${button('resetKeys', T('Uită cheile', 'Forget the keys'))}`
                 + `<h3>${esc(T('Alerte (24 h)', 'Alerts (24 h)'))}</h3><div class="hAlerts"></div>`),
             section(T('Receptor', 'Receiver'), `<div class="selectContainer"><label class="selectLabel" for="hTunerPick">${esc(T('Sursa', 'Source'))}</label><select is="emby-select" id="hTunerPick" class="hTunerPick"></select></div>`
                 + `<div class="hTuner"></div><div class="hButtons">${button('probe', T('Încearcă conexiunea', 'Test the connection'))}${button('saveTuner', T('Salvează receptorul', 'Save the receiver'))}</div><div class="hProbe"></div>`
                 + `<h3>${esc(T('Setări', 'Settings'))}</h3>${settings('receiver')}`),
-            section(T('Canale', 'Channels'), `<div class="hButtons">${button('reload', T('Citește din nou de pe receptor', 'Read again from the receiver'))}${button('refresh', T('Reîmprospătează ghidul și logo-urile', 'Refresh the guide and logos'))}`
+            section(T('Canale', 'Channels'), `<div class="hButtons">${button('reload', T('Citește din nou de pe receptor', 'Read again from the receiver'))}${button('refresh', T('Reîmprospătează ghidul și logo-urile', 'Refresh the guide and logos'))}${button('missing', T('Canale fără logo', 'Channels without a logo'))}`
                 + `<input type="text" class="hFilter" placeholder="${esc(T('Caută', 'Search'))}"></div>`
                 + note(T('Alegerile se salvează cu „Salvează setările”. Auto = decizia pluginului.', 'The choices are saved with "Save the settings". Auto = the plugin decides.'))
-                + `<div class="hChannels hScroll"></div><h3>${esc(T('Setări', 'Settings'))}</h3>${settings('channels')}`),
+                + `<div class="hMissing"></div><div class="hChannels hScroll"></div><h3>${esc(T('Setări', 'Settings'))}</h3>${settings('channels')}`),
             section(T('Ghid de programe', 'Program guide'), `<div class="hEpg"></div><div class="hButtons">${button('syncEpg', T('Sincronizează ghidul acum', 'Sync the guide now'))}</div>`
                 + `<h3>${esc(T('Ghiduri externe', 'External guides'))}</h3><div class="hExternal"></div><div class="hButtons">${button('syncExternal', T('Sincronizează ghidurile externe', 'Sync the external guides'))}</div>`
                 + `<h3>${esc(T('Setări', 'Settings'))}</h3>${settings('guide')}`),
@@ -255,6 +257,15 @@ export default function (view) {
             [T('Intervenții în 24 h', 'Interventions in 24 h'), w.Restarts24h],
             ['Standby', w.InStandby == null ? null : w.InStandby ? T('da', 'yes') : T('nu', 'no')]
         ]) + (w.LastDiagnostics ? `<details><summary>${esc(T('Diagnostic', 'Diagnostics'))}</summary><pre>${esc(w.LastDiagnostics)}</pre></details>` : '') : note(T('Paznicul nu este pornit.', 'The watchdog is not running.'));
+
+        const c = s.ChannelScan;
+        $('.hScan').innerHTML = c ? kv([
+            [T('Stare', 'State'), c.Enabled ? (c.Running ? T('rulează', 'running') + (c.Current ? ': ' + c.Current : '') : T('pornită', 'on')) : T('oprită', 'off')],
+            [T('Canale la zi', 'Channels up to date'), c.Fresh],
+            [T('Canale de scanat', 'Channels to scan'), c.Pending],
+            [T('Ultima rundă', 'Last round'), c.LastRun && dt(c.LastRun) + (c.LastStop ? ' (' + c.LastStop + ')' : '')],
+            [T('Scanate / eșuate în ultima rundă', 'Scanned / failed in the last round'), c.ScannedLastRun + ' / ' + c.FailedLastRun]
+        ]) + (c.LastErrors.length ? `<pre>${esc(c.LastErrors.join('\n'))}</pre>` : '') : note(T('Scanarea nu este pornită.', 'The scan is not running.'));
 
         $('.hEpg').innerHTML = kv([
             [T('Următoarea sincronizare', 'Next sync'), dt(s.EpgNextSync)],
@@ -381,7 +392,7 @@ export default function (view) {
                     + `<td><input type="text" data-f="Name" value="${esc(o.Name)}" placeholder="${esc(c.BoxName)}"></td>`
                     + `<td>${tri('Hidden', o.Hidden)}</td><td>${tri('Adult', o.Adult)}</td><td>${tri('Upscale', o.Upscale)}</td><td>${tri('BurnSubtitles', o.BurnSubtitles)}</td>`
                     + `<td><select data-f="Genre"><option value="">auto (${esc(genreName(c.AutoGenre))})</option>${genres.map(g => `<option value="${esc(g.Id)}"${g.Id === o.Genre ? ' selected' : ''}>${esc(g.Name)}</option>`).join('')}</select></td>`
-                    + `<td><input type="text" data-f="Picon" value="${esc(o.Picon)}" placeholder="${esc(c.Picon || '')}"></td><td class="hNote">${esc(info)}</td></tr>`;
+                    + `<td><input type="text" data-f="Picon" value="${esc(o.Picon)}" placeholder="${esc(c.Picon || '')}">${button('picker', T('Alege', 'Choose'), ` data-name="${esc(c.Name)}"`)}</td><td class="hNote">${esc(info)}</td></tr>`;
             }).join('') + '</table>').join('') || note(T('Nicio sursă Headend în Live TV.', 'No Headend source in Live TV.'));
     });
 
@@ -396,6 +407,90 @@ export default function (view) {
         });
         return [...all.values()];
     }
+
+    // Picons: the picker of one channel (suggestions, a search of the folder, a preview from an address or a file)
+    // and the channels without a logo; each picon drawn from its image (an <img> carries the token as api_key).
+    const PAGE = 24;
+    const imageRoute = path => 'Headend/Picons/Image/' + path.split('/').map(encodeURIComponent).join('/');
+    const image = (route, query) => esc(ApiClient.getUrl(route, { api_key: ApiClient.accessToken(), ...query }));
+    const grid = items => items.map(p => `<button type="button" data-a="choose" data-p="${esc(p.Path)}" title="${esc(p.Path)}"><img src="${image(imageRoute(p.Path))}" alt="">${esc(p.Label)}</button>`).join('')
+        || note(T('Niciun picon.', 'No picon.'));
+
+    function picker(b) {
+        piconFor = b.closest('tr[data-id]').dataset.id;
+        previewToken = null;
+        $('.hPicker').innerHTML = `<h2>${esc(T('Logo pentru ', 'Logo for ') + b.dataset.name)}</h2>`
+            + `<h3>${esc(T('Potriviri', 'Suggestions'))}</h3><div class="hGrid hSuggest"></div>`
+            + `<h3>${esc(T('Caută în dosarul de picon-uri', 'Search the picons folder'))}</h3><input type="text" class="hPiconSearch" placeholder="${esc(T('Caută', 'Search'))}"><div class="hGrid hFound"></div><div class="hButtons hPages"></div>`
+            + `<h3>${esc(T('Imagine de la o adresă sau de pe disc', 'An image from an address or from disk'))}</h3><input type="text" class="hPiconUrl" placeholder="https://…">${button('previewUrl', T('Previzualizează', 'Preview'))}`
+            + `<input type="file" class="hPiconFile" accept="image/*"><div class="hPreview"></div>`
+            + `<div class="hButtons">${button('clearPicon', T('Șterge logo-ul ales', 'Clear the chosen logo'))}${button('closePicker', T('Închide', 'Close'))}</div>`;
+        $('.hPicker').show();
+        load('.hSuggest', async () => grid(await api('Headend/Picons/Suggest', undefined, { ChannelId: piconFor })));
+        search(0);
+    }
+
+    const search = start => load('.hFound', async () => {
+        const r = await api('Headend/Picons', undefined, { Search: $('.hPiconSearch').value.trim(), StartIndex: start, Limit: PAGE });
+        $('.hPages').innerHTML = r.TotalRecordCount ? (start > 0 ? button('page', '‹', ` data-s="${start - PAGE}"`) : '')
+            + esc(`${start + 1}–${start + r.Items.length} ${T('din', 'of')} ${r.TotalRecordCount}`)
+            + (start + PAGE < r.TotalRecordCount ? button('page', '›', ` data-s="${start + PAGE}"`) : '') : '';
+        return grid(r.Items);
+    });
+
+    async function preview(work) {
+        const p = await run(work);
+        if (p) {
+            previewToken = p.Success ? p.Token : null;
+            $('.hPreview').innerHTML = p.Success ? `<img src="${esc(p.Image)}" alt="">`
+                + note(`${T('Sursa', 'Source')} ${p.SourceWidth} × ${p.SourceHeight}, picon ${p.Width} × ${p.Height}`)
+                + button('savePreview', T('Salvează această imagine', 'Save this image')) : note(p.Error || T('Eroare.', 'Error.'));
+        }
+    }
+
+    const upload = file => preview(() => fetch(ApiClient.getUrl('Headend/Picons/Preview/Upload'), {
+        method: 'POST',
+        headers: { Authorization: `MediaBrowser Token="${ApiClient.accessToken()}"`, 'Content-Type': file.type || 'application/octet-stream' },
+        body: file
+    }).then(r => r.ok ? r.json() : Promise.reject(r)));
+
+    // After a picon save: the configuration as the server has it now, and each changed row shows its picon
+    // (url: the image the answer points at, else the chosen one's).
+    async function piconsSaved(ids, url) {
+        cfg = await ApiClient.getPluginConfiguration(ID);
+        const saved = Object.fromEntries((cfg.ChannelOverrides || []).map(o => [o.Id, o.Picon]));
+        view.querySelectorAll('.hChannels tr[data-id]').forEach(tr => {
+            if (!ids.includes(tr.dataset.id)) return;
+            const input = tr.querySelector('[data-f="Picon"]'), name = saved[tr.dataset.id] || '', src = url || (name && imageRoute(name));
+            input.value = name;
+            input.parentNode.querySelector('img')?.remove();
+            if (src) input.insertAdjacentHTML('beforebegin', `<img src="${image(src, { v: Date.now() })}" alt="">`);
+        });
+    }
+
+    const savePicon = body => run(async () => {
+        const r = await api('Headend/Channels/Picon', { ChannelId: piconFor, ...body });
+        await piconsSaved([piconFor], r.Picon);
+        if (r.Success) $('.hPicker').close();
+        else $('.hPreview').innerHTML = note(r.Error || T('Eroare.', 'Error.'));
+    });
+
+    const missing = () => load('.hMissing', async () => {
+        const list = await api('Headend/Picons/Missing');
+        return list.length ? `<h3>${esc(T('Canale fără logo', 'Channels without a logo'))}</h3><table>` + list.map((m, i) => `<tr><td>${esc(m.Name)}</td><td class="hGrid">`
+            + [{ Path: '', Label: T('niciunul', 'none') }].concat(m.Suggestions).map(p => `<label><input type="radio" name="hMissing${i}" data-m="${esc(m.ChannelId)}" value="${esc(p.Path)}"${p.Path ? '' : ' checked'}>`
+                + (p.Path ? `<img src="${image(imageRoute(p.Path))}" alt="">` : '') + `${esc(p.Label)}</label>`).join('') + '</td></tr>').join('')
+            + `</table><div class="hButtons">${button('saveMissing', T('Salvează logo-urile alese', 'Save the chosen logos'))}</div>`
+            : note(T('Toate canalele vizibile au logo.', 'Every visible channel has a logo.'));
+    });
+
+    const saveMissing = () => run(async () => {
+        const items = [...view.querySelectorAll('.hMissing input:checked')].filter(r => r.value).map(r => ({ ChannelId: r.dataset.m, Name: r.value }));
+        const r = await api('Headend/Channels/Picons', { Items: items });
+        await piconsSaved(items.map(i => i.ChannelId));
+        if (!r.Success) Dashboard.alert(r.Error || T('Eroare.', 'Error.'));
+        await missing();
+    });
 
     // External guides and the internet list; while one of them runs, both are read again.
     const again = running => {
@@ -500,7 +595,16 @@ export default function (view) {
         }),
         clearPin: () => confirm(T('Scoți PIN-ul?', 'Remove the PIN?')) && simple('Headend/Adult/Pin', () => ({ Pin: '' }), status)(),
         applyPrefs: simple('Headend/Preferences/Apply', () => ({}), r => Dashboard.alert(T(`Aplicat pentru ${r.Count} utilizatori.`, `Applied to ${r.Count} users.`))),
-        saveLiveTv: simple('Headend/LiveTvOptions', () => read(view, 'l', {}), () => Dashboard.alert(T('Opțiunile Live TV au fost salvate.', 'The Live TV options were saved.')))
+        saveLiveTv: simple('Headend/LiveTvOptions', () => read(view, 'l', {}), () => Dashboard.alert(T('Opțiunile Live TV au fost salvate.', 'The Live TV options were saved.'))),
+        picker,
+        page: b => search(Number(b.dataset.s)),
+        choose: b => savePicon({ Name: b.dataset.p }),
+        clearPicon: () => savePicon({ Name: '' }),
+        previewUrl: () => preview(() => api('Headend/Picons/Preview/Url', { Url: $('.hPiconUrl').value.trim() })),
+        savePreview: () => savePicon({ PreviewToken: previewToken }),
+        closePicker: () => $('.hPicker').close(),
+        missing: () => run(missing),
+        saveMissing
     };
     actions.reboot = actions.restart;
 
@@ -518,6 +622,8 @@ export default function (view) {
             $('.hProbe').innerHTML = '';
             picked = el.value;
             tunerLoad(picked);
+        } else if (el.classList.contains('hPiconFile') && el.files[0]) {
+            upload(el.files[0]);
         } else if (PATHS.includes(el.dataset.k) && el.value.trim()) {
             api('Headend/PathInfo', undefined, { Path: el.value.trim() }).then(p => {
                 view.querySelector(`[data-p="${el.dataset.k}"]`).textContent = p.IsFile ? T('fișier', 'file') : p.IsDirectory ? T('director', 'folder') : T('nu există pe server (sau nu e o cale absolută)', 'not found on the server (or not an absolute path)');
@@ -529,6 +635,9 @@ export default function (view) {
         if (e.target.classList.contains('hFilter')) {
             const q = e.target.value.trim().toLowerCase();
             view.querySelectorAll('.hChannels tr[data-n]').forEach(tr => { tr.hidden = !!q && !tr.dataset.n.includes(q); });
+        } else if (e.target.classList.contains('hPiconSearch')) {
+            clearTimeout(typing);
+            typing = setTimeout(() => search(0), 300);
         }
     });
 
