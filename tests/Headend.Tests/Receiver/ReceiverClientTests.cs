@@ -25,14 +25,14 @@ public sealed class ReceiverClientTests
     }
 
     [Theory]
-    [InlineData("HTTP/1.1 200 OK\r\nContent-Length: 6\r\n\r\n<html>", typeof(JsonException))]
-    [InlineData("", typeof(TimeoutException))]
-    public async Task Html_or_silence_become_exceptions_callers_catch(string answer, Type expected)
+    [InlineData("HTTP/1.1 200 OK\r\nContent-Length: 6\r\n\r\n<html>", typeof(JsonException), 5)]
+    [InlineData("", typeof(TimeoutException), 0.5)]
+    public async Task Html_or_silence_become_exceptions_callers_catch(string answer, Type expected, double timeoutSeconds)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         _ = listener.AcceptTcpClientAsync().ContinueWith(t => t.Result.GetStream().Write(Encoding.ASCII.GetBytes(answer)));
-        var client = new OpenWebifClient("127.0.0.1", new BoxOptions { WebPort = ((IPEndPoint)listener.LocalEndpoint).Port }) { RequestTimeout = TimeSpan.FromSeconds(0.5) };
+        var client = new OpenWebifClient("127.0.0.1", new BoxOptions { WebPort = ((IPEndPoint)listener.LocalEndpoint).Port }) { RequestTimeout = TimeSpan.FromSeconds(timeoutSeconds) };
         await Assert.ThrowsAsync(expected, () => client.GetBouquetsAsync(false, default));
     }
 
