@@ -208,8 +208,15 @@ public sealed partial class HeadendHistory : IHostedService, IDisposable
                 return;
             }
 
-            var line = process.StandardOutput.ReadLine() ?? string.Empty;
-            process.WaitForExit(5000);
+            // Read while waiting, so a stalled tool is bounded by the wait and then stopped.
+            var read = process.StandardOutput.ReadLineAsync();
+            if (!process.WaitForExit(5000))
+            {
+                StreamProber.TryKill(process);
+                return;
+            }
+
+            var line = read.GetAwaiter().GetResult() ?? string.Empty;
 
             var fields = line.Split(',', StringSplitOptions.TrimEntries);
             if (fields.Length == 3

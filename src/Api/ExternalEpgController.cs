@@ -78,7 +78,7 @@ public sealed class ExternalEpgController : ControllerBase
         result.Sources = sources.Select(s => new SourceInfo { Id = s.Id, Name = s.Name }).ToList();
 
         var guides = sources.ToDictionary(s => s.Id, s => ExternalEpgStore.Get(s.Id));
-        var candidates = guides.ToDictionary(g => g.Key, g => EpgChannelMatcher.Index(g.Value.Channels));
+        var candidates = guides.ToDictionary(g => g.Key, g => { lock (g.Value) return EpgChannelMatcher.Index(g.Value.Channels); });
 
         // Per-source full channel directories, sorted by name — the per-cell pick lists.
         foreach (var (id, guide) in guides)

@@ -246,6 +246,8 @@ public static class SafeHttp
         // /live|movie|series|timeshift/{user}/{pass}/… and /hls|play/{sessionId}/{token}.
         if (segments.Count >= 4 && XtreamKinds.Contains(segments[0]))
             secret[1] = secret[2] = true;
+        else if (segments.Count is 2 or 3 && segments[0].ToLowerInvariant() is "hls" or "play")
+            secret[1] = secret[^1] = true; // /hls/{sessionId}/{token}, /play/{token}
         else if (segments.Count == 3 && System.Text.RegularExpressions.Regex.IsMatch(
                      segments[2], @"^\d+(\.\w{1,5})?$", System.Text.RegularExpressions.RegexOptions.None, TimeSpan.FromSeconds(1)))
             secret[0] = secret[1] = true; // Xtream M3U m3u_plus: /{user}/{pass}/{streamId}[.ext]

@@ -75,7 +75,7 @@ public sealed class SecretStore
     {
         lock (_lock)
         {
-            var items = Load();
+            var items = Load(forWrite: true);
             if (string.IsNullOrEmpty(value))
             {
                 if (!items.Remove(name)) return;
@@ -96,7 +96,9 @@ public sealed class SecretStore
 
     byte[] Aad(string name) => Encoding.UTF8.GetBytes(_product + "|" + name);
 
-    Dictionary<string, string> Load()
+    /// <summary>Un fișier care nu se poate citi acum (blocat, eroare IO) nu trece drept gol: nu se ține minte, iar o scriere
+    /// (<paramref name="forWrite"/>) eșuează în loc să-l înlocuiască. Un fișier stricat contează ca gol.</summary>
+    Dictionary<string, string> Load(bool forWrite = false)
     {
         if (_items is not null) return _items;
         var items = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -114,6 +116,11 @@ public sealed class SecretStore
         {
             // Nu pierde pluginul, dar logul dă motivul.
             Warning?.Invoke("fisierul secrets.enc.json nu se poate citi: " + e.Message);
+            if (e is not JsonException)
+            {
+                if (forWrite) throw;
+                return items;
+            }
         }
         return _items = items;
     }

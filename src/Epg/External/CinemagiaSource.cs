@@ -179,5 +179,5 @@ public sealed class CinemagiaSource : IEpgSource
     }
 
     private static string Text(string html)
-        => WebUtility.HtmlDecode(Tags.Replace(html, " ")).Replace('\u00A0', ' ').Trim().Replace("  ", " ", StringComparison.Ordinal);
+        => Regex.Replace(WebUtility.HtmlDecode(Tags.Replace(html, " ")).Replace('\u00A0', ' ').Trim(), " {2,}", " ", RegexOptions.None, TimeSpan.FromSeconds(5));
 }

@@ -26,6 +26,7 @@ public sealed class EpgSync : IHostedService, IDisposable
     private readonly CancellationTokenSource _shutdown = new();
     private Timer? _timer;
     private DateTimeOffset _lastGuideRefresh = DateTimeOffset.UtcNow;
+    private bool _guideRefreshPending; // a change that the rate limit held back, asked for once the window opens
 
     private const string RefreshGuideTaskKey = "RefreshGuide";
 
@@ -90,7 +91,8 @@ public sealed class EpgSync : IHostedService, IDisposable
         }
 
         var interval = Settings.GuideRefreshHours;
-        if (allowGuideRefresh && changed > 0 && interval > 0
+        _guideRefreshPending |= changed > 0;
+        if (allowGuideRefresh && _guideRefreshPending && interval > 0
             && DateTimeOffset.UtcNow - _lastGuideRefresh >= TimeSpan.FromHours(interval))
         {
             RequestGuideRefresh();
@@ -197,6 +199,7 @@ public sealed class EpgSync : IHostedService, IDisposable
         }
 
         _lastGuideRefresh = DateTimeOffset.UtcNow;
+        _guideRefreshPending = false;
         _taskManager.Execute(task, new MediaBrowser.Model.Tasks.TaskOptions());
     }
 

@@ -207,9 +207,17 @@ public class IptvTunerHost : HeadendTunerBase
 
             // Give the new feed up to two seconds to buffer its first data before handing it out.
             var waited = System.Diagnostics.Stopwatch.StartNew();
-            while (feed.TotalBytes < 512 * 1024 && waited.Elapsed < TimeSpan.FromSeconds(2) && !feed.Ended)
+            try
             {
-                await Task.Delay(50, cancellationToken).ConfigureAwait(false);
+                while (feed.TotalBytes < 512 * 1024 && waited.Elapsed < TimeSpan.FromSeconds(2) && !feed.Ended)
+                {
+                    await Task.Delay(50, cancellationToken).ConfigureAwait(false);
+                }
+            }
+            catch (OperationCanceledException)
+            {
+                feed.Release(TimeSpan.Zero); // the client gave up before the hand-over: its viewer leaves, the connection closes
+                throw;
             }
         }
 

@@ -85,9 +85,17 @@ public partial class HeadendTunerHost
             // Primele date, apoi bufferul de pornire (implicit un segment live) inainte de predare.
             var startup = TimeSpan.FromSeconds(settings.HeadendStartupBufferSeconds >= 0 ? settings.HeadendStartupBufferSeconds : LiveSegmentSeconds());
             var waited = Stopwatch.StartNew();
-            while (!feed.Ended && waited.Elapsed < timeout && (feed.TotalBytes == 0 || DateTimeOffset.UtcNow - feed.Started < startup))
+            try
             {
-                await Task.Delay(50, cancellationToken).ConfigureAwait(false);
+                while (!feed.Ended && waited.Elapsed < timeout && (feed.TotalBytes == 0 || DateTimeOffset.UtcNow - feed.Started < startup))
+                {
+                    await Task.Delay(50, cancellationToken).ConfigureAwait(false);
+                }
+            }
+            catch (OperationCanceledException)
+            {
+                feed.Release(TimeSpan.Zero); // apelantul a renuntat inainte de predare: spectatorul pleaca, tunerul se elibereaza
+                throw;
             }
         }
 

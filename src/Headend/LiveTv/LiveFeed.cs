@@ -138,7 +138,7 @@ internal sealed class LiveFeed
       }
     }
 
-    _ = CloseAsync("fara spectatori");
+    _ = CloseAsync("fara spectatori", ifUnused: true);
   }
 
   private async Task CloseIfUnusedAsync()
@@ -149,7 +149,7 @@ internal sealed class LiveFeed
         return;
     }
 
-    await CloseAsync("a expirat timpul de asteptare").ConfigureAwait(false);
+    await CloseAsync("a expirat timpul de asteptare", ifUnused: true).ConfigureAwait(false);
   }
 
   private async Task PumpAsync(FileStream output)
@@ -234,6 +234,8 @@ internal sealed class LiveFeed
     }
 
     output.Dispose();
+    // A source reopened while the feed was closing is released here, as the close released the one before it.
+    _source.Dispose();
   }
 
   private static FileStream OpenOutput(FeedFile file) =>
@@ -445,6 +447,7 @@ internal sealed class LiveFeed
         {
           if (!completed)
             return;
+          onFileCompleted?.Invoke(file); // read to its end on an earlier pass, completed since
           number++;
           offset = 0;
           continue;
@@ -484,13 +487,13 @@ internal sealed class LiveFeed
 
   /// <summary>
   /// Stops reading the source, releases the tuner and deletes the ring. Only the first call
-  /// does anything.
+  /// does anything; with <paramref name="ifUnused"/>, nothing either once a viewer has attached again.
   /// </summary>
-  public async Task CloseAsync(string reason)
+  public async Task CloseAsync(string reason, bool ifUnused = false)
   {
     lock (_gate)
     {
-      if (Disposed)
+      if (Disposed || ifUnused && _attached > 0)
         return;
       _stop.Cancel();
       _warmTimer?.Dispose();

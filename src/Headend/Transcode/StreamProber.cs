@@ -36,7 +36,7 @@ public static class StreamProber
         {
             return Parse(json, prebuffer, length);
         }
-        catch (Exception e) when (e is JsonException or InvalidOperationException or FormatException)
+        catch (Exception e) when (e is JsonException or InvalidOperationException or FormatException or KeyNotFoundException)
         {
             return null;
         }

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Headend.Adult;
 
@@ -40,6 +41,7 @@ internal sealed class PinThrottle
 
     internal sealed class State
     {
+        [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)] // read into this dictionary, keeping its comparer
         public Dictionary<string, Entry> Users { get; set; } =
             new(StringComparer.OrdinalIgnoreCase);
 
@@ -95,7 +97,7 @@ internal sealed class PinThrottle
             var e = _state.Users.TryGetValue(user, out var found) ? found : _state.Users[user] = new();
 
             // A quiet account earns its budget back, and old lockouts no longer count against it.
-            if (now - e.LastFailure > Decay)
+            if (now - e.LastFailure > Decay && now - e.LockedUntil > Decay) // quiet since the lockout ended, too
             {
                 e.Lockouts = 0;
                 e.Count = 0;

@@ -128,6 +128,11 @@ public sealed class XmltvSource : IEpgSource
                 return (_cache = (DateTimeOffset.UtcNow, [], new Dictionary<string, List<ExternalProgram>>(StringComparer.OrdinalIgnoreCase))).Value;
             }
 
+            if (!response.IsSuccessStatusCode)
+            {
+                response.Dispose();
+            }
+
             response.EnsureSuccessStatusCode();
             stream = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
         }

@@ -61,5 +61,14 @@ public class IptvStreamsTests
         var body = await hls.Content.ReadAsByteArrayAsync();
         Assert.True(body.Length > 188 && body[0] == 0x47 && body[188] == 0x47);
         Assert.True(http.Seen.ContainsKey("/seg.ts"));
+
+        // What the playlist lists passes the same guard before ffmpeg asks for it: the user's own playlist host is
+        // followed, a segment that a variant puts on another local address is refused.
+        TestPlugin.Create(c => c.IptvPlaylists = http.Url + "list.m3u");
+        http.Routes["/master.m3u8"] = (200, "application/vnd.apple.mpegurl", "#EXTM3U\n#EXT-X-STREAM-INF:BANDWIDTH=1\nlocal.m3u8\n"u8.ToArray());
+        http.Routes["/local.m3u8"] = (200, "application/vnd.apple.mpegurl",
+            System.Text.Encoding.UTF8.GetBytes("#EXTM3U\n#EXT-X-TARGETDURATION:1\n#EXTINF:1.0,\n" + http.Url.Replace("127.0.0.1", "localhost") + "seg.ts\n"));
+        var refused = await Assert.ThrowsAsync<HttpRequestException>(() => IptvStreams.OpenAsync(new IptvChannel { Url = http.Url + "master.m3u8" }, tools, CancellationToken.None));
+        Assert.Equal(SafeHttp.Refused("localhost"), refused.Message);
     }
 }

@@ -49,6 +49,7 @@ public sealed class LicenseTests(LicenseStandIn standIn) : IClassFixture<License
         [
             "[INF] Headend: deschid http://provider.example/live/ana/hunter2/42.ts?token=SECRET123 pentru ana@example.com",
             "[INF] Emby.Server: password=hunter2",
+            "[INF] Headend: deschid canalul de internet A (http://provider.example/hls/sess42/tok42) si B (http://provider.example/play/tok43)",
         ]);
         return Fake<IApplicationPaths>.Of(("get_LogDirectoryPath", _ => dir));
     }
@@ -182,6 +183,23 @@ public sealed class LicenseTests(LicenseStandIn standIn) : IClassFixture<License
     }
 
     [Fact]
+    public void A_secrets_file_that_cannot_be_read_for_a_moment_is_read_again_and_never_written_over()
+    {
+        var (_, secrets, folder) = NewClient();
+        secrets.Set(LicenseClient.KeySecret, "HDND-0000-0000");
+        var reopened = new SecretStore(folder, ServerId, "headend");
+
+        using (new FileStream(Path.Combine(folder, SecretStore.FileName), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            Assert.False(reopened.Has(LicenseClient.KeySecret));
+            Assert.Throws<IOException>(() => reopened.Set("other", "x"));
+        }
+
+        reopened.Set("other", "x");
+        Assert.Equal(("HDND-0000-0000", "x"), (reopened.Get(LicenseClient.KeySecret), new SecretStore(folder, ServerId, "headend").Get("other")));
+    }
+
+    [Fact]
     public void Auto_send_consent_is_kept_in_the_data_folder()
     {
         var (client, secrets, folder) = NewClient();
@@ -222,6 +240,8 @@ public sealed class LicenseTests(LicenseStandIn standIn) : IClassFixture<License
             Assert.DoesNotContain("hunter2", text);
             Assert.DoesNotContain("SECRET123", text);
             Assert.DoesNotContain("ana@example.com", text);
+            Assert.Contains("provider.example/hls/***/***", text);
+            Assert.DoesNotContain("tok43", text);
         });
     }
 }

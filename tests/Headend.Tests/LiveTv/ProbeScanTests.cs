@@ -44,6 +44,7 @@ public sealed class ProbeScanTests : IDisposable
         Assert.NotNull(sd);
         Assert.Equal((720, 576, "mpeg2video", "tt", 25.0, "64:45"), (sd.Width, sd.Height, sd.Codec, sd.FieldOrder, sd.FrameRate, sd.SampleAspectRatio));
         Assert.Empty(sd.Subtitles!);
+        Assert.Null(await StreamProber.ProbeAsync(_tools, new byte[1880], 1880, CancellationToken.None)); // ffprobe answers {} for what it cannot read
 
         var plan = new UpscalePlan(1920, 1080, false, 4000, true, null, true);
         using var hd = await Upscaler.StartAsync(_tools, raw, Upscaler.BuildArguments(plan, sd, new PluginConfiguration()), TimeSpan.FromSeconds(20), CancellationToken.None);

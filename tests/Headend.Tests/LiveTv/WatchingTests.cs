@@ -140,6 +140,63 @@ public sealed class WatchingTests : IDisposable
     }
 
     [Fact]
+    public async Task AnOpenGivenUpDuringTheStartupBufferLeavesNoFeedBehind()
+    {
+        TestPlugin.Create(c => c.HeadendStartupBufferSeconds = 5);
+        using var giveUp = new CancellationTokenSource();
+        _ = Task.Run(() => { SpinWait.SpinUntil(() => LiveFeeds.All.Any(f => f.TotalBytes > 0), TimeSpan.FromSeconds(5)); giveUp.Cancel(); }); // while it buffers
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => _host.OpenPreparedAsync(Tuner, new ChannelInfo { Name = "a", TunerChannelId = "a" }, "m1",
+            _server.Open("a"), TimeSpan.FromSeconds(5), null, _ => { }, giveUp.Token));
+
+        Assert.Empty(LiveFeeds.All);
+    }
+
+    /// <summary>A source of <paramref name="packets"/> packets that then ends, as a dropped connection does.</summary>
+    private static OpenedStream Ending(int packets, IDisposable? owner = null)
+        => new(new MemoryStream(TsServer.Packets(0, packets)), [], 0, owner);
+
+    [Fact]
+    public async Task AReaderThatReachedTheEndOfAFileIsToldOnceTheReconnectCompletesIt()
+    {
+        var feed = new LiveFeed("t1|r", "t1", "r", Path.Combine(TestPlugin.Folder, "ring-r"), Ending(10), _ => Task.FromResult(Ending(20)), NullLogger.Instance);
+        feed.Start();
+        var completed = new List<int>();
+        Task Read(long offset) => feed.CopyToAsync(0, offset, (_, _) => ValueTask.FromResult(true), f => completed.Add(f.Number), CancellationToken.None);
+        try
+        {
+            Assert.True(SpinWait.SpinUntil(() => feed.TotalBytes == 10 * 188, TimeSpan.FromSeconds(5)));
+            await Read(0); // up to the live edge of the first file
+            Assert.Empty(completed);
+
+            Assert.True(SpinWait.SpinUntil(() => feed.CurrentFile?.EndsWith("0000001.ts") == true, TimeSpan.FromSeconds(10)));
+            await Read(10 * 188);
+            Assert.Equal([0], completed);
+        }
+        finally
+        {
+            await feed.CloseAsync("test");
+        }
+    }
+
+    [Fact]
+    public async Task ASourceReopenedWhileTheFeedClosesIsReleased()
+    {
+        var reopening = new TaskCompletionSource();
+        var reopened = new TaskCompletionSource<OpenedStream>();
+        var feed = new LiveFeed("t1|s", "t1", "s", Path.Combine(TestPlugin.Folder, "ring-s"), Ending(10), _ => { reopening.TrySetResult(); return reopened.Task; }, NullLogger.Instance);
+        feed.Start();
+        await reopening.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        var closing = feed.CloseAsync("test");
+        var tuner = new MemoryStream(); // what the reopened source holds; closed with it
+        reopened.SetResult(Ending(10, tuner));
+        await closing;
+
+        Assert.False(tuner.CanRead);
+    }
+
+    [Fact]
     public async Task AdultChannelIsRefusedWhileLocked()
     {
         // What follows the licence check: the PIN check refuses before the source is asked.
