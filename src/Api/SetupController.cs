@@ -13,6 +13,7 @@ using Headend.Epg.External;
 using Headend.Iptv;
 using Headend.LiveTv;
 using Headend.Monitoring;
+using Headend.Platform;
 using Headend.Transcode;
 using Headend.Users;
 using MediaBrowser.Common.Configuration;
@@ -507,7 +508,7 @@ public sealed class SetupController : ControllerBase
         }
 
         int count = 0;
-        foreach (var user in Platform.JellyfinUserCompat.get_Users(_userManager))
+        foreach (var user in _userManager.Users)
         {
             PlaybackPreferences.Apply(_userManager, user, config);
             count++;

@@ -40,7 +40,7 @@ public abstract class HeadendTunerBase : ITunerHost
 
     public IReadOnlyList<TunerHostInfo> GetTunerHosts()
     {
-        return MediaBrowser.Common.Configuration.ConfigurationManagerExtensions.GetConfiguration<LiveTvOptions>(Config, "livetv").TunerHosts
+        return Config.GetConfiguration<LiveTvOptions>("livetv").TunerHosts
             .Where(t => string.Equals(t.Type, Type, StringComparison.OrdinalIgnoreCase))
             .ToList();
     }

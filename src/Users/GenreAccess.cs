@@ -88,7 +88,7 @@ public sealed class GenreAccess : IHostedService, IDisposable
 
     private void EnforceAll()
     {
-        foreach (var user in JellyfinUserCompat.get_Users(_userManager))
+        foreach (var user in _userManager.Users)
         {
             Apply(user);
         }
@@ -110,7 +110,7 @@ public sealed class GenreAccess : IHostedService, IDisposable
 
             lock (Adult.AdultGuard.PolicyLock)
             {
-                var policy = JellyfinUserCompat.GetUserPolicy(_userManager, user);
+                var policy = _userManager.GetUserPolicy(user);
                 var existing = policy.BlockedTags ?? Array.Empty<string>();
                 var updated = BlockedTags(existing, genres, settings.ChannelGenreTags);
 
@@ -124,7 +124,7 @@ public sealed class GenreAccess : IHostedService, IDisposable
                 _updating.TryAdd(user.Id, 0);
                 try
                 {
-                    JellyfinUserCompat.UpdateUserPolicy(_userManager, user.Id, policy);
+                    _userManager.UpdateUserPolicy(user.Id, policy);
                 }
                 finally
                 {

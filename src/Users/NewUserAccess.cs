@@ -85,7 +85,7 @@ public sealed class NewUserAccess : IHostedService, IDisposable
         }
 
         // Doar in fereastra de creare; dupa ea policy-ul utilizatorului nu mai e atins.
-        if (DateTimeOffset.UtcNow - JellyfinUserCompat.get_DateCreated(user) <= CreationWindow)
+        if (DateTimeOffset.UtcNow - user.DateCreated <= CreationWindow)
         {
             Enforce(user);
         }
@@ -100,7 +100,7 @@ public sealed class NewUserAccess : IHostedService, IDisposable
 
         try
         {
-            var policy = JellyfinUserCompat.GetUserPolicy(_userManager, user);
+            var policy = _userManager.GetUserPolicy(user);
             if (policy.IsAdministrator || (!policy.EnableLiveTvAccess && !policy.EnableLiveTvManagement))
             {
                 return;
@@ -112,7 +112,7 @@ public sealed class NewUserAccess : IHostedService, IDisposable
             _updating.TryAdd(user.Id, 0);
             try
             {
-                JellyfinUserCompat.UpdateUserPolicy(_userManager, user.Id, policy);
+                _userManager.UpdateUserPolicy(user.Id, policy);
             }
             finally
             {

@@ -17,7 +17,7 @@ public static class PlaybackPreferences
 
     public static void Apply(IUserManager userManager, Jellyfin.Database.Implementations.Entities.User user, PluginConfiguration settings)
     {
-        var configuration = JellyfinUserCompat.GetUserConfiguration(userManager, user);
+        var configuration = userManager.GetUserConfiguration(user);
 
         configuration.PlayDefaultAudioTrack = settings.PlayDefaultAudioTrack;
         configuration.AudioLanguagePreference = First(settings.AudioLanguages);
@@ -27,7 +27,7 @@ public static class PlaybackPreferences
             configuration.SubtitleMode = mode;
         }
 
-        JellyfinUserCompat.UpdateConfiguration(userManager, user, configuration);
+        userManager.UpdateConfiguration(user, configuration);
     }
 
     internal static string? First(string? languages)
