@@ -382,10 +382,10 @@ public sealed class AdultGuard : IHostedService, IDisposable
             return;
 
         _logger.LogWarning("Headend: opresc redarea canalului protejat {0} pentru {1} (fara PIN)", e.Item.Name, session.UserName);
-        _ = StopAsync(session.Id);
+        _ = StopPlaybackAsync(session.Id);
     }
 
-    private async Task StopAsync(string sessionId)
+    private async Task StopPlaybackAsync(string sessionId)
     {
         try
         {

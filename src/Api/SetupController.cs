@@ -382,8 +382,8 @@ public sealed class SetupController : ControllerBase
                     Picon = picon is null || picons.Directory is null ? null : Path.GetRelativePath(picons.Directory, picon),
                     PiconSource = picon is null ? null
                         : channel.PiconOverride is not null && picon == picons.ResolveInDirectory(channel.PiconOverride) ? "manual" : "auto",
-                    EpgPrograms = guide?.Channels.TryGetValue(channel.Source.Id, out List<StoredProgram>? shown) == true ? shown.Count : 0,
-                    ExternalPrograms = channel.Source.IsRadio ? 0 : ExternalEpgSync.ProgramsFor(config, channel.Source.Id, channel.Name, now, long.MaxValue).Sum(s => s.Item2.Count),
+                    EpgPrograms = guide?.Channels.TryGetValue(channel.Source.Id, out List<StoredProgram>? programs) == true ? programs.Count : 0,
+                    ExternalPrograms = channel.Source.IsRadio ? 0 : ExternalEpgSync.ProgramsFor(config, channel.Source.Id, channel.Name, now, long.MaxValue).Sum(s => s.Programs.Count),
                 });
             }
 

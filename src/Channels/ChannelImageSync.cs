@@ -89,7 +89,7 @@ public sealed class ChannelImageSync : IHostedService, IDisposable
 
             var order = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
-            var piconPath = PiconResolver.Load(Plugin.Instance?.PiconsDirectory);
+            var picons = PiconResolver.Load(Plugin.Instance?.PiconsDirectory);
             var desired = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var enigma2 in Headend.Platform.LiveTvSources.GetTunerHostInfos(_liveTvManager, "headend"))
                 foreach (var channel in ChannelRules.Apply(ChannelCatalog.Get(enigma2.Id), settings))
@@ -97,7 +97,7 @@ public sealed class ChannelImageSync : IHostedService, IDisposable
                     order["headend_" + enigma2.Id + "_" + channel.Source.Id] = channel.Number;
                     if (ServiceReference.TryParse(channel.Source.ServiceReference, out var reference))
                     {
-                        var image = piconPath.Find(reference, channel.Name, channel.PiconOverride);
+                        var image = picons.Find(reference, channel.Name, channel.PiconOverride);
                         if (image != null) desired["headend_" + enigma2.Id + "_" + channel.Source.Id] = image;
                     }
                 }
@@ -106,7 +106,7 @@ public sealed class ChannelImageSync : IHostedService, IDisposable
                 foreach (var channel in Headend.Iptv.IptvCatalog.Resolve(settings))
                 {
                     order["headend-iptv_" + iptv.Id + "_" + channel.Source.Id] = 5000 + channel.Number;
-                    string logo = Headend.Iptv.IptvTunerHost.LogoFor(piconPath, channel);
+                    string logo = IptvTunerHost.LogoFor(picons, channel);
                     if (logo != null) desired["headend-iptv_" + iptv.Id + "_" + channel.Source.Id] = logo;
                 }
 
@@ -117,7 +117,7 @@ public sealed class ChannelImageSync : IHostedService, IDisposable
 
             // Pozele puse de noi sunt cele din directorul de picon-uri.
             // Jellyfin poate returna calea fără slash final.
-            string piconRoot = piconPath.Directory is { } d
+            string piconRoot = picons.Directory is { } d
                 ? Path.GetFullPath(d).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar
                 : null;
 

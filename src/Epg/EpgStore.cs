@@ -128,11 +128,11 @@ public static class EpgStore
         {
             List<StoredProgram>? keep = null;
             existing?.Channels.TryGetValue(referenceId, out keep);
-            var history2 = incoming.TryGetValue(referenceId, out var fresh)
+            var combined = incoming.TryGetValue(referenceId, out var fresh)
                 ? (keep ?? []).Where(p => p.End <= fromSeconds).Concat(fresh)
                 : keep ?? Enumerable.Empty<StoredProgram>();
 
-            var ordered = history2
+            var ordered = combined
                 .Where(p => p.End > keepAfter && p.End > p.Start)
                 .GroupBy(p => p.Start)
                 .Select(g => g.Last())

@@ -127,14 +127,14 @@ public sealed class EpgSync : IHostedService, IDisposable
             var settings = Settings;
             var client = BoxConnection.CreateClient(tuner);
             var options = BoxConnection.ReadOptions(tuner);
-            var channels = await BoxConnection.ResolveBouquetsAsync(client, options, cancellationToken).ConfigureAwait(false);
+            var bouquets = await BoxConnection.ResolveBouquetsAsync(client, options, cancellationToken).ConfigureAwait(false);
 
             var now = DateTimeOffset.UtcNow;
             var from = now.AddHours(-1);
             var to = now.AddDays(Math.Clamp(settings.EpgDaysAhead, 1, 31));
 
             var fetched = new List<(string ReferenceId, BoxProgram Program)>();
-            foreach (var (bouquet, _) in channels)
+            foreach (var (bouquet, _) in bouquets)
             {
                 var programs = await client.GetBouquetEpgAsync(bouquet.Reference, from, to, cancellationToken).ConfigureAwait(false);
                 foreach (var program in programs)

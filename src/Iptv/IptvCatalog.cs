@@ -234,19 +234,19 @@ public static class IptvCatalog
                 .ThenByDescending(x => x.Entry.Url.StartsWith("https:", StringComparison.OrdinalIgnoreCase))
                 .First();
             string? tvgBase = feed.Entry.TvgId?.Split('@')[0];
-            IptvOrgChannel? catalog = string.IsNullOrEmpty(tvgBase) ? null : byTvgId(tvgBase!);
+            IptvOrgChannel? orgChannel = string.IsNullOrEmpty(tvgBase) ? null : byTvgId(tvgBase!);
             channels.Add(new IptvChannel
             {
                 Id = "iptv_" + Regex.Replace(key.ToLowerInvariant(), "[^a-z0-9]+", "_"),
-                TvgId = catalog?.Id ?? tvgBase,
-                Name = catalog?.Name ?? feed.Name,
+                TvgId = orgChannel?.Id ?? tvgBase,
+                Name = orgChannel?.Name ?? feed.Name,
                 Url = feed.Entry.Url,
                 Referrer = feed.Entry.Referrer,
                 UserAgent = feed.Entry.UserAgent,
                 Height = feed.Height,
                 NotAlwaysOn = feed.NotAlwaysOn,
-                LogoUrl = feed.Entry.Logo ?? catalog?.Logo,
-                Categories = catalog?.Categories ?? new(),
+                LogoUrl = feed.Entry.Logo ?? orgChannel?.Logo,
+                Categories = orgChannel?.Categories ?? new(),
             });
         }
 
@@ -259,14 +259,14 @@ public static class IptvCatalog
     /// </summary>
     internal static void MarkDuplicates(List<IptvChannel> channels, IEnumerable<string> boxChannelNames, Func<string, IptvOrgChannel?> matchName)
     {
-        Dictionary<string, string> hiddenOverrideId = new(StringComparer.OrdinalIgnoreCase);
+        Dictionary<string, string> boxNameByOrgId = new(StringComparer.OrdinalIgnoreCase);
         Dictionary<string, string> byName = new(StringComparer.Ordinal);
         foreach (string name in boxChannelNames.Distinct(StringComparer.OrdinalIgnoreCase))
         {
             IptvOrgChannel? match = matchName(name);
             if (match != null)
             {
-                hiddenOverrideId.TryAdd(match.Id, name);
+                boxNameByOrgId.TryAdd(match.Id, name);
             }
 
             byName.TryAdd(NameKey(name), name);
@@ -274,7 +274,7 @@ public static class IptvCatalog
 
         foreach (IptvChannel channel in channels)
         {
-            channel.DuplicateOf = channel.TvgId != null && hiddenOverrideId.TryGetValue(channel.TvgId, out string? boxName)
+            channel.DuplicateOf = channel.TvgId != null && boxNameByOrgId.TryGetValue(channel.TvgId, out string? boxName)
                 ? boxName
                 : byName.GetValueOrDefault(NameKey(channel.Name));
         }
@@ -304,14 +304,14 @@ public static class IptvCatalog
         List<ResolvedChannel> resolved = ChannelRules.Apply(AsBoxChannels(channels), settings);
 
         // Canalele marcate explicit vizibile nu se ascund automat.
-        HashSet<string> hidden = (settings.ChannelOverrides ?? Array.Empty<ChannelOverride>())
+        HashSet<string> shown = (settings.ChannelOverrides ?? Array.Empty<ChannelOverride>())
             .Where(o => o.Hidden == false)
             .Select(o => o.Id)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         foreach (ResolvedChannel channel in resolved)
         {
-            if (!channel.Visible || hidden.Contains(channel.Source.Id) || !byId.TryGetValue(channel.Source.Id, out IptvChannel? iptv))
+            if (!channel.Visible || shown.Contains(channel.Source.Id) || !byId.TryGetValue(channel.Source.Id, out IptvChannel? iptv))
             {
                 continue;
             }

@@ -24,7 +24,6 @@ using MediaBrowser.Controller.MediaEncoding;
 using MediaBrowser.Model.Entities;
 using MediaBrowser.Model.LiveTv;
 using Microsoft.Extensions.Logging;
-using EncoderPathProvider = System.Lazy<string>;
 using MediaProtocol = MediaBrowser.Model.MediaInfo.MediaProtocol;
 using MediaSourceInfo = MediaBrowser.Model.Dto.MediaSourceInfo;
 
@@ -37,7 +36,7 @@ namespace Headend.LiveTv
         private static int _liveDirectoryCleaned;
         private readonly IServerApplicationHost _appHost;
         private readonly IMediaSourceManager _mediaSources;
-        private readonly EncoderPathProvider _embyEncoderPath;
+        private readonly Lazy<string> _serverEncoderPath;
         private FfmpegTools _tools;
         private static HeadendTunerHost _current;
 
@@ -71,7 +70,7 @@ namespace Headend.LiveTv
                 {
                 }
             }
-            _embyEncoderPath = new EncoderPathProvider(() => mediaEncoder.EncoderPath);
+            _serverEncoderPath = new Lazy<string>(() => mediaEncoder.EncoderPath);
         }
 
         public override string Type => TunerType;
@@ -88,7 +87,7 @@ namespace Headend.LiveTv
                 var settings = Settings;
                 string encoder = !string.IsNullOrWhiteSpace(settings.FfmpegPath)
                     ? settings.FfmpegPath.Trim()
-                    : FfmpegTools.HeadendBuild ?? _embyEncoderPath.Value;
+                    : FfmpegTools.HeadendBuild ?? _serverEncoderPath.Value;
                 string probe = string.IsNullOrWhiteSpace(settings.FfprobePath) ? null : settings.FfprobePath.Trim();
                 var tools = _tools;
                 if (tools == null

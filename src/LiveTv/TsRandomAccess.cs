@@ -99,7 +99,7 @@ internal static class TsRandomAccess
     /// </summary>
     internal static bool CarriesDecoderParameters(byte[] data, int from, int end)
     {
-        bool mpeg2Header = false, mpeg2QuantiserMatrix = false, av1Header = false, av1Frame = false, av1Intra = false;
+        bool h264Sps = false, h264Pps = false, hevcVps = false, hevcSps = false, hevcPps = false;
         for (int i = Math.Max(0, from); i + 3 < end; i++)
         {
             if (data[i] != 0 || data[i + 1] != 0 || data[i + 2] != 1)
@@ -119,13 +119,13 @@ internal static class TsRandomAccess
                 return false; // picture start before any parameters
             }
 
-            mpeg2Header |= (code & 0x9F) == 0x07;
-            mpeg2QuantiserMatrix |= (code & 0x9F) == 0x08;
+            h264Sps |= (code & 0x9F) == 0x07;
+            h264Pps |= (code & 0x9F) == 0x08;
 
-            av1Header |= code == 0x40;
-            av1Frame |= code == 0x42;
-            av1Intra |= code == 0x44;
-            if (mpeg2Header && mpeg2QuantiserMatrix || av1Header && av1Frame && av1Intra)
+            hevcVps |= code == 0x40;
+            hevcSps |= code == 0x42;
+            hevcPps |= code == 0x44;
+            if (h264Sps && h264Pps || hevcVps && hevcSps && hevcPps)
             {
                 return true;
             }

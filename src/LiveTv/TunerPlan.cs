@@ -25,27 +25,27 @@ internal static class TunerPlan
     internal static (bool Allow, List<T> Victims) Decide<T>(string? mux, int tunerCount,
         IReadOnlyList<OpenChannel<T>> open)
     {
-        List<T> none = [];
-        if (tunerCount <= 0) { return (true, none); }
+        List<T> victims = [];
+        if (tunerCount <= 0) { return (true, victims); }
         List<(string Key, OpenChannel<T> C)> keys = open.Select((c, i) =>
             (c.Mux ?? "#" + i.ToString(CultureInfo.InvariantCulture), c)).ToList();
         if (mux is not null && keys.Any(k => string.Equals(k.Key, mux, StringComparison.OrdinalIgnoreCase)))
         {
-            return (true, none); // reutilizare — tunerul nu crește
+            return (true, victims); // reutilizare — tunerul nu crește
         }
 
         List<IGrouping<string, (string Key, OpenChannel<T> C)>> groups =
             keys.GroupBy(k => k.Key, StringComparer.OrdinalIgnoreCase).ToList();
         int inUse = groups.Count;
-        if (inUse < tunerCount) { return (true, none); }
+        if (inUse < tunerCount) { return (true, victims); }
         foreach (IGrouping<string, (string Key, OpenChannel<T> C)> g in groups.Where(
                      g => g.All(k => k.C.Warm))
                  .OrderBy(g => g.Max(static k => k.C.WarmSince ?? DateTimeOffset.MinValue)).ToList())
         {
             if (inUse < tunerCount) { break; }
-            none.AddRange(g.Select(static k => k.C.Item));
+            victims.AddRange(g.Select(static k => k.C.Item));
             inUse--;
         }
-        return inUse < tunerCount ? (true, none) : (false, []);
+        return inUse < tunerCount ? (true, victims) : (false, []);
     }
 }

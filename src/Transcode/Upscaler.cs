@@ -34,12 +34,12 @@ public static class Upscaler
         if (target is null && burn is null) return null;
 
         bool double50 = config.UpscaleFrameRate >= 50 && profile.IsInterlaced;
-        bool lift = profile.IsInterlaced || string.IsNullOrEmpty(profile.FieldOrder);
+        bool deinterlace = profile.IsInterlaced || string.IsNullOrEmpty(profile.FieldOrder);
         if (target is int height)
-            return new(WidthFor(height, profile), height, double50, Math.Clamp(config.UpscaleBitrateKbps, 1000, 40000), lift, burn, true);
+            return new(WidthFor(height, profile), height, double50, Math.Clamp(config.UpscaleBitrateKbps, 1000, 40000), deinterlace, burn, true);
 
-        int toHd = profile.Height >= 720 ? config.ConversionBitrateKbps : config.UpscaleBitrateKbps;
-        return new(WidthFor(profile.Height, profile), profile.Height, double50, Math.Clamp(toHd, 1000, 40000), lift && profile.IsInterlaced, burn, false);
+        int bitrateKbps = profile.Height >= 720 ? config.ConversionBitrateKbps : config.UpscaleBitrateKbps;
+        return new(WidthFor(profile.Height, profile), profile.Height, double50, Math.Clamp(bitrateKbps, 1000, 40000), deinterlace && profile.IsInterlaced, burn, false);
     }
 
     static int? UpscaleTarget(PluginConfiguration config, ResolvedChannel? channel, ServiceReference? service, StreamProfile profile)
@@ -67,8 +67,8 @@ public static class Upscaler
     /// <summary>Prima pistă de subtitrare imagine care se potrivește cu o limbă din listă.</summary>
     internal static SubtitleTrack? ChooseSubtitle(PluginConfiguration config, StreamProfile profile, bool? channelOverride = null)
     {
-        bool arsoare = channelOverride ?? config.BurnImageSubtitles;
-        if (!arsoare || profile.Subtitles is null) return null;
+        bool burn = channelOverride ?? config.BurnImageSubtitles;
+        if (!burn || profile.Subtitles is null) return null;
         var imageTracks = profile.Subtitles.Where(t => t.IsImage).ToList();
         foreach (var raw in (config.SubtitleLanguages ?? string.Empty).Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries))
         {
@@ -132,8 +132,8 @@ public static class Upscaler
         else
         {
             // Subtitrarea imagine se scalează la dimensiunea cadrului și se suprapune pe GPU.
-            string labels = string.Join(',', filters);
-            string graph = $"[0:v:0]{labels}[v];[0:i:0x{plan.Subtitle.Pid:x}]scale={plan.Width}:{plan.Height},format=yuva420p,hwupload_cuda[s];[v][s]overlay_cuda=x=0:y=0,setsar=1[o]";
+            string videoFilters = string.Join(',', filters);
+            string graph = $"[0:v:0]{videoFilters}[v];[0:i:0x{plan.Subtitle.Pid:x}]scale={plan.Width}:{plan.Height},format=yuva420p,hwupload_cuda[s];[v][s]overlay_cuda=x=0:y=0,setsar=1[o]";
             args.AddRange(["-filter_complex", graph, "-map", "[o]", "-map", "0:a?", "-dn"]);
             // Pistele text trec neatinse.
             var textTracks = profile.Subtitles?.Where(t => !t.IsImage).ToList() ?? [];

@@ -14,7 +14,7 @@ public static class EpgChannelMatcher
     private static readonly Regex Quality = new("(uhd|fhd|hd|sd|4k)$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
     private static readonly Regex Suffixes = new("(channel|television|europe|romania|ro)$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
     // Brand spellings mapped to the directory's; the strings are already SNP keys.
-    private static readonly (string Brand, string TvgId)[] Aliases =
+    private static readonly (string Brand, string Spelling)[] Aliases =
     [
         ("natgeo", "nationalgeographic"),
         ("hitmusic", "htmusic"),
@@ -81,9 +81,9 @@ public static class EpgChannelMatcher
         if (Exact.TryGetValue(result, out var exact)) { return exact; }
         // Leading "the" is dropped on longer names only.
         if (result.StartsWith("the", StringComparison.Ordinal) && result.Length > 6) { result = result[3..]; }
-        foreach ((string brand, string tvgId) in Aliases)
+        foreach ((string brand, string spelling) in Aliases)
         {
-            if (result.StartsWith(brand, StringComparison.Ordinal)) { result = tvgId + result[brand.Length..]; }
+            if (result.StartsWith(brand, StringComparison.Ordinal)) { result = spelling + result[brand.Length..]; }
         }
         // Quality first, then generic network words, a few rounds.
         for (int i = 0; i < 3; i++)

@@ -73,9 +73,9 @@ public sealed partial class ExternalEpgSync : IHostedService, IDisposable
             (new ProgrameTvSource(), Math.Clamp(settings.EpgProgrameTvDays, 1, 7), settings.EpgProgrameTvEnabled),
             (new CinemagiaSource(), 7, settings.EpgCinemagiaEnabled)
         };
-        foreach (var (id, tag, url, preset) in XmltvSource.PresetsFor(settings))
+        foreach (var (id, name, url, provider) in XmltvSource.PresetsFor(settings))
         {
-            all.Add((new XmltvSource(id, tag, url), 7, preset == "epgshare01" ? settings.EpgEpgshare01Enabled : settings.EpgOpenEpgEnabled));
+            all.Add((new XmltvSource(id, name, url), 7, provider == "epgshare01" ? settings.EpgEpgshare01Enabled : settings.EpgOpenEpgEnabled));
         }
         if (!string.IsNullOrWhiteSpace(settings.EpgXmltvLocation))
         {
@@ -121,8 +121,8 @@ public sealed partial class ExternalEpgSync : IHostedService, IDisposable
         // Acelasi canal apare cu grafii diferite ale numelui; id-ul de site din iptv-org il identifica
         // sigur, deci potrivirea dupa nume ramane doar ca rezerva.
         if (GuideSite(sourceId) is { } ourSite &&
-            IptvOrgFor(channelId, channelName) is { } ionCh &&
-            ionCh.Guides.TryGetValue(ourSite, out var siteId))
+            IptvOrgFor(channelId, channelName) is { } iptvOrgChannel &&
+            iptvOrgChannel.Guides.TryGetValue(ourSite, out var siteId))
         {
             var exact = guide.Channels.FirstOrDefault(c => string.Equals(c.Id, siteId, StringComparison.OrdinalIgnoreCase));
             if (exact != null) return exact;
@@ -201,12 +201,12 @@ public sealed partial class ExternalEpgSync : IHostedService, IDisposable
     /// <see cref="Headend.Iptv.IptvCatalog"/>, cand IPTV-ul e activ si exista un tuner IPTV.</summary>
     public List<ResolvedChannel> TargetChannels(PluginConfiguration settings)
     {
-        var epgOf = LiveTvSources.GetTunerHostInfos(_liveTvManager, "headend")
+        var boxChannels = LiveTvSources.GetTunerHostInfos(_liveTvManager, "headend")
             .SelectMany(t => ChannelRules.Apply(ChannelCatalog.Get(t.Id), settings));
         var iptv = settings.IptvEnabled && LiveTvSources.GetTunerHostInfos(_liveTvManager, "headend-iptv").Count > 0
             ? Headend.Iptv.IptvCatalog.Resolve(settings)
             : Enumerable.Empty<ResolvedChannel>();
-        return epgOf.Concat(iptv).Where(c => c.Visible && !c.Source.IsRadio).ToList();
+        return boxChannels.Concat(iptv).Where(c => c.Visible && !c.Source.IsRadio).ToList();
     }
 
     /// <summary>Sincronizeaza cand o sursa activa n-a rulat niciodata sau, dupa ora configurata,

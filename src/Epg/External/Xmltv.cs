@@ -41,9 +41,9 @@ public sealed class XmltvSource : IEpgSource
     /// <see cref="Presets"/> plus, while IPTV access is on, an epgshare01 feed per chosen country.
     /// <c>RO</c> is excluded: the presets already cover it.
     /// </summary>
-    public static List<(string Id, string Name, string Url, string Ratings)> PresetsFor(PluginConfiguration settings)
+    public static List<(string Id, string Name, string Url, string Provider)> PresetsFor(PluginConfiguration settings)
     {
-        var result = Presets.Select(p => (p.Id, p.Name, p.Url, Ratings: p.Id.StartsWith("epgshare01", StringComparison.Ordinal) ? "epgshare01" : "openepg")).ToList();
+        var result = Presets.Select(p => (p.Id, p.Name, p.Url, Provider: p.Id.StartsWith("epgshare01", StringComparison.Ordinal) ? "epgshare01" : "openepg")).ToList();
         if (!settings.IptvEnabled || !settings.IptvOrgEnabled)
         {
             return result;
