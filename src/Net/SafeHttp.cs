@@ -5,7 +5,7 @@ using Headend.Localization;
 
 namespace Headend.Net;
 
-/// <summary>Guards against SSRF while still allowing LAN sources on request (vezi <c>!! Riscuri</c> LAN-SSRF-01):
+/// <summary>Guards against SSRF while still allowing LAN sources on request:
 /// logos and icons are fetched from addresses coming out of M3U/XMLTV, so a modified list can aim the server at its
 /// own network — the router, <c>169.254.169.254</c> (cloud credentials), localhost. Public addresses are allowed;
 /// the rest are refused when they are resolved, so a name pointing to a private IP is refused too, not just an IP
@@ -149,7 +149,7 @@ public static class SafeHttp
     /// <summary>IPv4-mapped (IPv6) → IPv4, for comparisons against what the user wrote.</summary>
     private static IPAddress Normalize(IPAddress address) => address.IsIPv4MappedToIPv6 ? address.MapToIPv4() : address;
 
-    /// <summary>IPv6 as well as IPv4: don't launder the URL to v4 for the check (!! RISK-01).</summary>
+    /// <summary>IPv6 as well as IPv4: don't launder the URL to v4 for the check.</summary>
     public static bool IsNonPublic(IPAddress address)
     {
         address = Normalize(address);
@@ -176,7 +176,7 @@ public static class SafeHttp
                 return true;
 
             var b = address.GetAddressBytes();
-            // IPv4-embedded forms must not slip past the rules above (!! Riscuri RISK-01):
+            // IPv4-embedded forms must not slip past the rules above:
             // 64:ff9b::/96 NAT64 carries the v4 in the last four bytes…
             if (b[0] == 0 && b[1] == 100 && b[2] == 255 && b[3] == 155 && b.Skip(4).Take(8).All(x => x == 0))
                 return IsNonPublic(new IPAddress(b.Skip(12).Take(4).ToArray()));
@@ -229,7 +229,7 @@ public static class SafeHttp
     /// <summary>The plugin log needs the failure, not the credential: Xtream API credentials are written into the URL
     /// (path <c>/{live,movie,series,timeshift}/username/password/…</c>, <c>/hls/sessid/token</c>,
     /// <c>/play/token</c>; M3U credentials in a query) or into the path as a token with no sensitive
-    /// shape — <c>/key/{token}/</c>, m3u8 tokens (<c>!! Riscuri</c> LOG-SECRET-01). The path shape of a
+    /// shape — <c>/key/{token}/</c>, m3u8 tokens. The path shape of a
     /// known provider is stripped out wholesale, even when a password collides with a reserved kind word, as
     /// does any random-looking segment (≥20 characters, alphanumeric with <c>-</c> <c>_</c> <c>=</c> <c>~</c>)
     /// in any position; the host stays, so the error remains diagnosable, and the query is marked.</summary>

@@ -9,7 +9,7 @@ using SkiaSharp;
 
 namespace Headend.Tests.Picons;
 
-// Through the controller: the Jellyfin host stand-in (stubs/JellyfinHost) that would map it is not there yet.
+// Through the controller.
 public class PiconsTests
 {
     private const string ProTv = "1_0_19_1F42_3EF_1_C00000_0_0_0", Antena3 = "1_0_1_1F43_3EF_1_C00000_0_0_0", KanalX = "1_0_1_1F44_3EF_1_C00000_0_0_0";
