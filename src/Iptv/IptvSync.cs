@@ -167,8 +167,8 @@ public sealed class IptvSync(
                     text = url.StartsWith("http", StringComparison.OrdinalIgnoreCase)
                         // Fără coadă nelimitată: un URL poate indica orice
                         // resursă, inclusiv HTML.
-                        ? await EpgHttp.GetStringAsync(url, timeout.Token, 52428800L).ConfigureAwait(false)
-                        : await LimitedStream.ReadFileAsync(url, 52428800L, timeout.Token).ConfigureAwait(false);
+                        ? await EpgHttp.GetStringAsync(url, timeout.Token, 50L * 1024 * 1024).ConfigureAwait(false)
+                        : await LimitedStream.ReadFileAsync(url, 50L * 1024 * 1024, timeout.Token).ConfigureAwait(false);
                 }
                 entries.AddRange(M3uPlaylist.Parse(text));
             }

@@ -385,7 +385,7 @@ internal sealed class LiveFeed
 
     // Zero or less starts at the live edge, a hundred packets back.
     if (behind <= TimeSpan.Zero)
-      return (files[^1].Number, Math.Max(0, files[^1].Length - 18_800));
+      return (files[^1].Number, Math.Max(0, files[^1].Length - 100 * TsPacket));
 
     double seconds = Math.Max(1, (DateTimeOffset.UtcNow - Started).TotalSeconds);
     long back = (long)(TotalBytes / seconds * behind.TotalSeconds);

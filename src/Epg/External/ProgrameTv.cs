@@ -24,7 +24,7 @@ public sealed class ProgrameTvSource : IEpgSource
 
     public async Task<List<SourceChannel>> GetChannelsAsync(CancellationToken cancellationToken)
     {
-        using var doc = JsonDocument.Parse(await EpgHttp.GetStringAsync("https://www.programetv.ro/api/station/index/", cancellationToken, 20_971_520L).ConfigureAwait(false));
+        using var doc = JsonDocument.Parse(await EpgHttp.GetStringAsync("https://www.programetv.ro/api/station/index/", cancellationToken, 20 * 1024 * 1024).ConfigureAwait(false));
         return doc.RootElement.EnumerateArray()
             .Select(s => new SourceChannel { Id = Str(s, "slug") ?? String.Empty, Name = Str(s, "displayName") ?? String.Empty, Category = Str(s, "domain") })
             .Where(c => c.Id.Length > 0 && c.Name.Length > 0)
@@ -37,7 +37,7 @@ public sealed class ProgrameTvSource : IEpgSource
         var today = DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, EpgHttp.Romania).DateTime);
         var segment = day == today ? String.Empty : DaySlugs[(int)day.DayOfWeek] + "/";
         return Parse(
-            await EpgHttp.GetStringAsync("https://www.programetv.ro/program-tv/" + Uri.EscapeDataString(channel.Id) + "/" + segment, cancellationToken, 20_971_520L).ConfigureAwait(false),
+            await EpgHttp.GetStringAsync("https://www.programetv.ro/program-tv/" + Uri.EscapeDataString(channel.Id) + "/" + segment, cancellationToken, 20 * 1024 * 1024).ConfigureAwait(false),
             day);
     }
 

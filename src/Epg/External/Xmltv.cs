@@ -145,7 +145,7 @@ public sealed class XmltvSource : IEpgSource
         {
             var parsed = Parse(new Headend.Net.LimitedStream(
                 _location.EndsWith(".gz", StringComparison.OrdinalIgnoreCase) ? new GZipStream(stream, CompressionMode.Decompress) : stream,
-                314_572_800L));
+                300L * 1024 * 1024));
             return (_cache = (DateTimeOffset.UtcNow, parsed.Channels, parsed.Programs)).Value;
         }
     }

@@ -58,7 +58,7 @@ public sealed class ReceiverGuideTests
     {
         var program = new MergedProgram { End = seconds, Categories = [category] };
         var kind = ProgramCategories.FromProgram(program);
-        Assert.Equal(expected, kind == 0 ? ProgramCategories.FromChannel(channel, program) : kind);
+        Assert.Equal(expected, kind == Kind.None ? ProgramCategories.FromChannel(channel, program) : kind);
     }
 
     [Fact]
