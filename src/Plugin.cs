@@ -34,7 +34,7 @@ namespace Headend
         {
             _applicationPaths = applicationPaths;
             _appHost = appHost;
-            ConfigExistedAtStart = System.IO.File.Exists(System.IO.Path.Combine(applicationPaths.PluginConfigurationsPath, "Headend.xml"));
+            ConfigExistedAtStart = File.Exists(Path.Combine(applicationPaths.PluginConfigurationsPath, "Headend.xml"));
             Instance = this;
             Platform.LiveTvSources.Config = serverConfig;
             // Localized strings follow the server's UI culture.

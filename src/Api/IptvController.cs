@@ -125,7 +125,7 @@ public sealed class IptvController : ControllerBase
             };
         }
 
-        _ = Task.Run(() => sync.RunAsync(System.Threading.CancellationToken.None));
+        _ = Task.Run(() => sync.RunAsync(CancellationToken.None));
         return new OperationResult();
     }
 

@@ -227,7 +227,7 @@ public sealed class SetupController : ControllerBase
             BoxWatchdog = BoxWatchdog.Instance?.Status,
             EpgNextSync = EpgSync.Instance?.NextRun,
             EpgLastError = EpgSync.Instance?.LastError,
-            ServerGuideDays = _config.GetConfiguration<MediaBrowser.Model.LiveTv.LiveTvOptions>("livetv").GuideDays ?? 7,
+            ServerGuideDays = _config.GetConfiguration<LiveTvOptions>("livetv").GuideDays ?? 7,
             AdultPinSet = AdultGuard.PinSet,
             UpscaleSessions = Upscaler.ActiveSessions,
             ChannelScan = ChannelScanner.Instance?.Status,
@@ -457,7 +457,7 @@ public sealed class SetupController : ControllerBase
                 Picon = logo is null || picons.Directory is null ? null : Path.GetRelativePath(picons.Directory, logo),
                 PiconSource = logo is null ? null
                     : channel.PiconOverride is not null && logo == picons.ResolveInDirectory(channel.PiconOverride) ? "manual" : "auto",
-                ExternalPrograms = ExternalEpgSync.ProgramsFor(config, channel.Source.Id, channel.Name, now, long.MaxValue).Sum(s => s.Item2.Count),
+                ExternalPrograms = ExternalEpgSync.ProgramsFor(config, channel.Source.Id, channel.Name, now, long.MaxValue).Sum(s => s.Programs.Count),
                 Genre = match.Genre.Id,
                 AutoGenre = automatic.Genre.Id,
                 AutoGenreSource = automatic.Source,
@@ -570,7 +570,7 @@ public sealed class SetupController : ControllerBase
     {
         request ??= new RestartBox();
         BoxWatchdog watchdog = BoxWatchdog.Instance ?? throw new InvalidOperationException(Localization.L.T("Paznicul nu este pornit.", "The watchdog is not running."));
-        MediaBrowser.Model.LiveTv.TunerHostInfo tuner = EpgSync.Instance?.Tuners.FirstOrDefault()
+        TunerHostInfo tuner = EpgSync.Instance?.Tuners.FirstOrDefault()
             ?? throw new InvalidOperationException(Localization.L.T("Nu există nicio sursă Headend.", "There is no Headend source."));
 
         string output = await watchdog.RestartAsync(tuner, request.Reboot, Localization.L.T("din pagină", "from the page"), CancellationToken.None).ConfigureAwait(false);

@@ -103,7 +103,7 @@ public sealed class ChannelImageSync : IHostedService, IDisposable
                 }
 
             foreach (var iptv in Headend.Platform.LiveTvSources.GetTunerHostInfos(_liveTvManager, "headend-iptv"))
-                foreach (var channel in Headend.Iptv.IptvCatalog.Resolve(settings))
+                foreach (var channel in IptvCatalog.Resolve(settings))
                 {
                     order["headend-iptv_" + iptv.Id + "_" + channel.Source.Id] = 5000 + channel.Number;
                     string logo = IptvTunerHost.LogoFor(picons, channel);
@@ -129,7 +129,7 @@ public sealed class ChannelImageSync : IHostedService, IDisposable
 
             int changed = 0;
             int sorted = 0;
-            foreach (var item in items.OfType<MediaBrowser.Controller.LiveTv.LiveTvChannel>())
+            foreach (var item in items.OfType<LiveTvChannel>())
             {
                 if (item.ExternalId == null || !ours.Any(prefix => item.ExternalId.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))) continue;
 

@@ -82,13 +82,11 @@ public static class BoxConnection
     public static OpenWebifClient CreateClient(TunerHostInfo tuner)
     {
         var config = Plugin.Instance?.Configuration ?? new PluginConfiguration();
-        var client = new OpenWebifClient(tuner.Url, ReadOptions(tuner))
+        return new OpenWebifClient(tuner.Url, ReadOptions(tuner))
         {
             RequestTimeout = TimeSpan.FromSeconds(Math.Clamp(config.BoxRequestTimeoutSeconds, 5, 300)),
             EpgTimeout = TimeSpan.FromSeconds(Math.Clamp(config.EpgRequestTimeoutSeconds, 10, 900)),
         };
-
-        return client;
     }
 
     /// <summary>

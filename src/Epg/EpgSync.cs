@@ -200,7 +200,7 @@ public sealed class EpgSync : IHostedService, IDisposable
 
         _lastGuideRefresh = DateTimeOffset.UtcNow;
         _guideRefreshPending = false;
-        _taskManager.Execute(task, new MediaBrowser.Model.Tasks.TaskOptions());
+        _taskManager.Execute(task, new TaskOptions());
     }
 
     private void OnConfigurationChanged(object? sender, EventArgs e)

@@ -137,7 +137,7 @@ public static class IptvCatalog
     /// </summary>
     public static List<M3uEntry> EntriesFromApi(
         PluginConfiguration settings,
-        IReadOnlyCollection<Channels.IptvOrgChannel> channels,
+        IReadOnlyCollection<IptvOrgChannel> channels,
         JsonElement streams,
         JsonElement? blocklist)
     {
@@ -148,7 +148,7 @@ public static class IptvCatalog
             ? blocklist.Value.EnumerateArray().Select(b => IptvOrgApi.Str(b, "channel")).Where(id => id != null).ToHashSet(StringComparer.OrdinalIgnoreCase)!
             : new(StringComparer.OrdinalIgnoreCase);
 
-        Dictionary<string, Channels.IptvOrgChannel> catalog = channels
+        Dictionary<string, IptvOrgChannel> catalog = channels
             .Where(c => countries.Count > 0 && countries.Contains(c.Country))
             .Where(c => categories.Count == 0 || c.Categories.Any(categories.Contains))
             .Where(c => languages.Count == 0 || c.Languages.Any(languages.Contains))
@@ -157,7 +157,7 @@ public static class IptvCatalog
             .ToDictionary(c => c.Id, StringComparer.OrdinalIgnoreCase);
 
         List<M3uEntry> result = new();
-        foreach (System.Text.Json.JsonElement stream in streams.EnumerateArray())
+        foreach (JsonElement stream in streams.EnumerateArray())
         {
             string? id = IptvOrgApi.Str(stream, "channel");
             string? url = IptvOrgApi.Str(stream, "url");

@@ -20,7 +20,7 @@ namespace Headend.Iptv;
 /// </summary>
 public sealed class IptvSync(
     ILiveTvManager liveTvManager,
-    Microsoft.Extensions.Logging.ILoggerFactory logManager) : IHostedService, IDisposable
+    ILoggerFactory logManager) : IHostedService, IDisposable
 {
     private readonly ILiveTvManager _liveTvManager = liveTvManager;
     private readonly ILogger _logger = logManager.CreateLogger("Headend");
@@ -207,7 +207,7 @@ public sealed class IptvSync(
                 .SelectMany(t => ChannelRules.Apply(ChannelCatalog.Get(t.Id), settings))
                 .Where(c => c.Visible || c.HdTwin != null).Select(c => c.Name);
             IptvCatalog.MarkDuplicates(built, native, IptvOrgCatalog.Match);
-            var result2 = new IptvData
+            result = new IptvData
             {
                 Channels = built,
                 Fetched = DateTimeOffset.UtcNow,
@@ -215,7 +215,6 @@ public sealed class IptvSync(
                 Signature = signature,
                 SettingsSignature = Signature(settings, null)
             };
-            result = result2;
             IptvCatalog.Save(result);
 
             await CheckStreamsAsync(StreamsToCheck(built, settings), cancellationToken).ConfigureAwait(false);
@@ -295,7 +294,7 @@ public sealed class IptvSync(
                 var data = await PiconImporter.DownloadAsync(channel.LogoUrl, PiconFormat.MaxBytes(settings), cancellationToken, false).ConfigureAwait(false);
                 PiconImporter.Normalize(data, Path.Combine(directory, channel.Id + ".png"), format);
             }
-            catch (Exception ex) when (ex is HttpRequestException or IOException or InvalidDataException or ArgumentException or System.Threading.Tasks.TaskCanceledException)
+            catch (Exception ex) when (ex is HttpRequestException or IOException or InvalidDataException or ArgumentException or TaskCanceledException)
             {
                 _logger.LogDebug("Headend: logo pentru {0} indisponibil: {1}", channel.Name, ex.Message);
             }

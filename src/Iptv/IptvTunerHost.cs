@@ -166,7 +166,7 @@ public class IptvTunerHost : HeadendTunerBase
         {
             TimeSpan allow = TimeSpan.Zero;
             var timeout = TimeSpan.FromSeconds(Math.Max(10, config.FirstDataTimeoutSeconds));
-            Func<CancellationToken, Task<System.Net.Http.HttpResponseMessage>> open =
+            Func<CancellationToken, Task<HttpResponseMessage>> open =
                 ct => IptvStreams.OpenAsync(channel, tools, ct);
             ResolvedChannel? resolved = IptvCatalog.Resolve(config).FirstOrDefault(c => string.Equals(c.Source.Id, channel.Id, StringComparison.OrdinalIgnoreCase));
             bool upscale = resolved?.UpscaleOverride == true

@@ -232,7 +232,6 @@ public sealed class DependenciesController : ControllerBase
     {
         (string Key, string Title, string Script, string Detail) c
             = Dependencies.Components.First(x => x.Key == key);
-        string text = L.T("instalat", "installed"), none = L.T("neinstalat", "not installed");
         (bool installed, string detail) = key switch
         {
             "ffmpeg" => (System.IO.File.Exists("/usr/local/lib/headend/ffmpeg/current/bin/ffmpeg"),

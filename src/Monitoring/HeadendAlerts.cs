@@ -80,8 +80,7 @@ public sealed class HeadendAlerts : IHostedService, IDisposable
                 };
             });
 
-        var local = _instance;
-        var instance = local;
+        var instance = _instance;
         if (!logged || instance is null)
         {
             return;

@@ -133,8 +133,8 @@ public static class SafeHttp
     public static IReadOnlyCollection<string> AdminHostsFrom(PluginConfiguration? settings)
     {
         if (settings is null) return Array.Empty<string>();
-        var urls = ((settings.IptvPlaylists ?? string.Empty).Split(new[] { '\n', '\r', ',' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Append(settings.EpgXmltvLocation ?? string.Empty));
+        var urls = (settings.IptvPlaylists ?? string.Empty).Split(new[] { '\n', '\r', ',' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Append(settings.EpgXmltvLocation ?? string.Empty);
         return urls
             .Select(u => Uri.TryCreate(u, UriKind.Absolute, out var x) && (x.Scheme == Uri.UriSchemeHttp || x.Scheme == Uri.UriSchemeHttps) ? x.Host : null)
             .Where(h => !string.IsNullOrEmpty(h))
@@ -248,8 +248,8 @@ public static class SafeHttp
             secret[1] = secret[2] = true;
         else if (segments.Count is 2 or 3 && segments[0].ToLowerInvariant() is "hls" or "play")
             secret[1] = secret[^1] = true; // /hls/{sessionId}/{token}, /play/{token}
-        else if (segments.Count == 3 && System.Text.RegularExpressions.Regex.IsMatch(
-                     segments[2], @"^\d+(\.\w{1,5})?$", System.Text.RegularExpressions.RegexOptions.None, TimeSpan.FromSeconds(1)))
+        else if (segments.Count == 3 && Regex.IsMatch(
+                     segments[2], @"^\d+(\.\w{1,5})?$", RegexOptions.None, TimeSpan.FromSeconds(1)))
             secret[0] = secret[1] = true; // Xtream M3U m3u_plus: /{user}/{pass}/{streamId}[.ext]
 
         // Any random-looking segment — HLS key lines (/key/{token}/) and m3u8 tokens under any prefix.

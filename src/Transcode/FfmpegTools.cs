@@ -66,14 +66,14 @@ public sealed class FfmpegTools
             }
 
             using var reader = new StreamReader(path);
-            if (reader.ReadLine()?.StartsWith("#!", System.StringComparison.Ordinal) != true)
+            if (reader.ReadLine()?.StartsWith("#!", StringComparison.Ordinal) != true)
             {
                 return path;
             }
 
             while (reader.ReadLine() is { } line)
             {
-                if (!line.StartsWith("REAL=", System.StringComparison.Ordinal))
+                if (!line.StartsWith("REAL=", StringComparison.Ordinal))
                 {
                     continue;
                 }

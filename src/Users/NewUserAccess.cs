@@ -62,8 +62,7 @@ public sealed class NewUserAccess : IHostedService, IDisposable
     {
         Enforce(e.Argument);
 
-        var settings = Plugin.Instance?.Configuration;
-        if (e.Argument is not null && settings is { } configuration && configuration.ApplyPlaybackPreferencesToNewUsers)
+        if (e.Argument is not null && Plugin.Instance?.Configuration is { } configuration && configuration.ApplyPlaybackPreferencesToNewUsers)
         {
             try
             {
